@@ -1,0 +1,21 @@
+using System.Xml;
+using System.Xml.Serialization;
+using System.Collections.Generic;
+
+namespace game
+{
+    /// <summary>
+    /// The class name is the root tag matched by XmlNetwork, so renaming it stops replies matching.
+    /// </summary>
+    public class AliasUpdate : ProtocolHeader
+    {
+        [XmlElement("PlayerBean")]
+        public PlayerBean player;
+
+        public List<BuildingBean> buildings = new List<BuildingBean>();
+        public List<BuildingBean> unlocked = new List<BuildingBean>();
+        public List<UnitBean> units = new List<UnitBean>();
+        public List<ResearchBean> researchs = new List<ResearchBean>();
+        public List<Achieve> achieves = new List<Achieve>();
+    }
+}
