@@ -21,6 +21,7 @@ namespace game
 		Builder,
 		CannonTower,
 		AirTower,
-		DragonTower
+		DragonTower,
+		Sham
 	}
 }

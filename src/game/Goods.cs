@@ -14,6 +14,7 @@ namespace game
 		Shield,
 		UserExp,
 		FreeCash,
-		PaidCash
+		PaidCash,
+		iCash
 	}
 }

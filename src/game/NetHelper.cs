@@ -43,7 +43,7 @@ namespace game
 		///////////////////////////////////////
 		public void Initialize()
 		{
-			_svr_addr = PROTOCOL + SVR_IP + ":" + HTTP_PORT + "/";
+			_svr_addr = Environment.GetEnvironmentVariable("GAME_SERVER") ?? PROTOCOL + SVR_IP + ":" + HTTP_PORT + "/";
 			_cdn_addr = PROTOCOL + CDN_IP + "/";
 
 			_data_listeners.Clear();

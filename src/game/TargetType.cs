@@ -11,5 +11,7 @@ namespace game
       public const int TARGET_GROUND = 8;
       public const int TARGET_AIR = 16;
       public const int TARGET_UNDER = 32;
+      // Names ctrlWorld.AdjustDamage uses.
+      public const int Castle = TARGET_BUILDING, Ground = TARGET_GROUND, Air = TARGET_AIR, High = TARGET_UNDER;
    }
 }

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.EventSystems;
-using NewResourceData;
 using System.Collections.Generic;
 using game;
 using ui;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using NewResourceData;
 using misc;
 using ui;
 

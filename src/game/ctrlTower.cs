@@ -1,5 +1,4 @@
 using UnityEngine;
-using NewResourceData;
 using System.Collections.Generic;
 using misc;
 
@@ -152,7 +151,7 @@ namespace game {
             _state = State.Normal;
             _on_battle = true;
 
-            _attack_model = NewResourceData.DataHelper.instance.getUnitAttackModel(tower_model.attackgid);
+            _attack_model = DataHelper.instance.getUnitAttackModel(tower_model.attackgid);
             // One attack model is chosen at random per tower and kept for the whole battle.
             _curr_attack_model = _attack_model[Random.Range(0, _attack_model.Count)];
             switch((AttackType)_curr_attack_model.functiontype) {

@@ -2270,7 +2270,7 @@ namespace game
                 // rankpoints. A win with stars is scaled by stars/3. With 2 stars any fraction
                 // rounds up; otherwise it truncates, and the result is at least 1. For example,
                 // win 10: 1★→3, 2★→7 (6.67 up), 3★→10. A loss keeps the table value as is.
-                var acq_rank = (star > 0) ? rank_info.win : rank_info.lose;
+                float acq_rank = (star > 0) ? rank_info.win : rank_info.lose;
                 _acq_rank_point = (int)acq_rank;
                 if (star > 0 && acq_rank > 0)
                 {
@@ -2332,7 +2332,7 @@ namespace game
 
                 int rankpoint = DataHelper.instance.rankpoint;
                 RankScoreModel rank_info = DataHelper.instance.getRankScoreModel(rankpoint - battle_info.castle_info.rankpoint, rankpoint);
-                var acq_rank = (star > 0) ? rank_info.win : rank_info.lose;
+                float acq_rank = (star > 0) ? rank_info.win : rank_info.lose;
                 _acq_rank_point = (int)acq_rank;
                 if (star > 0 && acq_rank > 0)
                 {
@@ -2718,11 +2718,11 @@ namespace game
 
                 _prepare_squads.Add(_cur_enemy_squad);
 
-                evtBTSquadStart evt = new evtBTSquadStart();
-                evt.time = _battle_time;
-                evt.sidx = _cur_enemy_squad.squad_idx;
-				evt.team = (int)EntityTeam.ETV_DEF_CASTLE;
-				AddEvent(evt);
+                evtBTSquadStart evtss = new evtBTSquadStart();
+                evtss.time = _battle_time;
+                evtss.sidx = _cur_enemy_squad.squad_idx;
+				evtss.team = (int)EntityTeam.ETV_DEF_CASTLE;
+				AddEvent(evtss);
             }
 
             // The defender's ucount itself is consumed, not remain. The enemy list is a countdown
@@ -2813,11 +2813,11 @@ namespace game
 
                 _prepare_squads.Add(_cur_def_ally_squad);
 
-                evtBTSquadStart evt = new evtBTSquadStart();
-                evt.time = _battle_time;
-                evt.sidx = _cur_def_ally_squad.squad_idx;
-				evt.team = (int)EntityTeam.ETV_DEF_ALLY;
-				AddEvent(evt);
+                evtBTSquadStart evtss = new evtBTSquadStart();
+                evtss.time = _battle_time;
+                evtss.sidx = _cur_def_ally_squad.squad_idx;
+				evtss.team = (int)EntityTeam.ETV_DEF_ALLY;
+				AddEvent(evtss);
             }
 
             --fi.ucount;

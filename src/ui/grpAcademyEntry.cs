@@ -122,7 +122,7 @@ namespace ui
         protected void AdjustAcademy(BuildingModel model)
         {
             // Any state other than Normal disables training and removes the rows.
-            if (_building_bean.bstate != (int)BuildingState.Normal)
+            if (_building_bean.bstate != (int)BuildState.Normal)
             {
                 _btn_train.interactable = false;
                 _eff_train.SetActive(false);
@@ -189,7 +189,7 @@ namespace ui
         {
             base.FixedUpdate();
 
-            if( _building_bean.bstate != (int)game.BuildingState.Normal )
+            if( _building_bean.bstate != (int)game.BuildState.Normal )
                 return;
             AdjustTotalQueueTime();
 

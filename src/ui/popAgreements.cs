@@ -1,6 +1,5 @@
 using UnityEngine;
 using misc;
-using network;
 using System;
 using ui;
 using game;

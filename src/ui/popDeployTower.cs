@@ -6,7 +6,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
-using furnace.input;
 
 using game;
 using misc;

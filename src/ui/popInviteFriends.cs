@@ -3,9 +3,7 @@ using UnityEngine.UI;
 
 using Facebook.Unity;
 
-using furnace.input;
 using game;
-using exception;
 
 namespace ui
 {

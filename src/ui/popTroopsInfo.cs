@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using game;
-using proto;
 using misc;
 
 namespace ui

@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using UnityEngine;
+
+namespace example
+{
+	/// <summary>
+	/// The start: does the host's part of the phone. Loads "Login" and reads commands from
+	/// standard input, one a line (see README.md). Frames run only on `wait`, plus one frame
+	/// after each `tap` and `key` so their effects show.
+	/// </summary>
+	public static class Program
+	{
+		public static void Main(string[] args)
+		{
+			var data = Environment.GetEnvironmentVariable("GAME_DATA");
+			if (string.IsNullOrEmpty(data))
+				data = Path.Combine(Directory.GetCurrentDirectory(), ".gamedata");
+			Directory.CreateDirectory(data);
+
+			Host.Reset(data);
+			Scenes.Register();
+			Host.LoadScene("Login");
+
+			string line;
+			while ((line = Console.ReadLine()) != null && Do(line, Console.Out))
+			{
+			}
+		}
+
+		/// <summary>
+		/// Runs one command line; false on `quit`.
+		/// </summary>
+		public static bool Do(string line, TextWriter output)
+		{
+			// Words are split on spaces; "double quotes" keep a name with spaces in one word.
+			var words = Regex.Matches(line, "\"[^\"]*\"|\\S+").Select(m => m.Value.Trim('"')).ToArray();
+			if (words.Length == 0 || words[0].StartsWith("#"))
+				return true;
+
+			switch (words.Length > 1 || words[0] == "show" || words[0] == "quit" ? words[0] : "help")
+			{
+			case "tap":
+				if (words.Length < 3 || !Host.Tap(words[1], words[2], words.Length > 3 ? words[3] : null))
+					output.WriteLine("no active object " + (words.Length > 1 ? words[1] : "(none)"));
+				Host.Frame();
+				break;
+			case "wait":
+				Host.Run(float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture));
+				break;
+			case "key":
+				Host.PressKey(Enum.Parse<KeyCode>(words[1]));
+				Host.Frame();
+				break;
+			case "show":
+				foreach (var text in Host.ActiveTexts().Where(t => !string.IsNullOrEmpty(t.text)))
+					output.WriteLine(Host.PathOf(text.gameObject) + ": " + text.text.Replace("\n", "\\n"));
+				foreach (var log in Host.TakeLog())
+					output.WriteLine("log: " + log);
+				break;
+			case "quit":
+				return false;
+			default:
+				output.WriteLine("commands: tap <object> <method> [argument], wait <seconds>, show, key <KeyCode>, quit");
+				break;
+			}
+			return true;
+		}
+	}
+}

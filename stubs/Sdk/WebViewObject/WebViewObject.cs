@@ -1,0 +1,85 @@
+// Stand-in for the native web view plugin (WebViewObject): a browser plain stand-in. Init keeps the
+// callbacks, LoadURL records the URL and calls the loaded callback; visibility, margins and
+// navigation calls are recorded (in _calls, plus the current state). No page is fetched or shown.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class WebViewObject : MonoBehaviour
+{
+	Action<string> _on_message;
+	Action<string> _on_error;
+	Action<string> _on_loaded;
+
+	readonly List<string> _history = new List<string>();
+	int _history_index = -1;
+
+	public string url { get { return _history_index < 0 ? null : _history[_history_index]; } }
+	public bool visible { get; private set; }
+	public int[] margins { get; private set; }
+	public readonly List<string> calls = new List<string>();
+
+	public void Init(Action<string> onMessage, bool transparent, string userAgent, Action<string> onError, Action<string> onLoaded, bool option)
+	{
+		_on_message = onMessage;
+		_on_error = onError;
+		_on_loaded = onLoaded;
+		calls.Add("Init");
+	}
+
+	public void LoadURL(string url)
+	{
+		// A new page drops the forward history, as a browser does.
+		_history.RemoveRange(_history_index + 1, _history.Count - _history_index - 1);
+		_history.Add(url);
+		_history_index = _history.Count - 1;
+		calls.Add("LoadURL " + url);
+		Loaded();
+	}
+
+	public void SetMargins(int left, int top, int right, int bottom)
+	{
+		margins = new int[] { left, top, right, bottom };
+		calls.Add("SetMargins " + left + " " + top + " " + right + " " + bottom);
+	}
+
+	public void SetVisibility(bool v)
+	{
+		visible = v;
+		calls.Add("SetVisibility " + v);
+	}
+
+	public bool CanGoBack()
+	{
+		return _history_index > 0;
+	}
+
+	public bool CanGoForward()
+	{
+		return _history_index < _history.Count - 1;
+	}
+
+	public void GoBack()
+	{
+		calls.Add("GoBack");
+		if (false == CanGoBack())
+			return;
+		--_history_index;
+		Loaded();
+	}
+
+	public void GoForward()
+	{
+		calls.Add("GoForward");
+		if (false == CanGoForward())
+			return;
+		++_history_index;
+		Loaded();
+	}
+
+	void Loaded()
+	{
+		if (_on_loaded != null)
+			_on_loaded(url);
+	}
+}
