@@ -181,6 +181,12 @@ namespace UnityEngine.UI
 				_onValueChanged.Invoke(value);
 			}
 		}
+
+		/// A tap on a toggle flips it.
+		public virtual void OnPointerClick(EventSystems.PointerEventData eventData)
+		{
+			if (interactable) isOn = !_isOn;
+		}
 	}
 
 	public class ToggleGroup : UIBehaviour { }

@@ -25,6 +25,8 @@ namespace Game.Tests
 			{
 				var port = FreePort();
 				_server = GameServer.Start(port);
+				// Server time runs with the game's time, so timed builds and training finish in Host.Run.
+				_server.Clock = () => Time.realtimeSinceStartup;
 				Environment.SetEnvironmentVariable("GAME_SERVER", "http://127.0.0.1:" + port + "/");
 			}
 			var last = _data;
@@ -33,6 +35,18 @@ namespace Game.Tests
 			if (last != null)
 				Directory.Delete(last, true);
 			example.Scenes.Register();
+		}
+
+		protected static GameServer Server { get { return _server; } }
+
+		/// <summary>
+		/// From "Login" as a new guest into the Main scene (terms, privacy, models, guest login, start).
+		/// </summary>
+		protected static void EnterMain()
+		{
+			Host.LoadScene("Login");
+			Type("wait 3", "tap _pop_agreements OnOK", "wait 1", "tap _pop_agreements OnOK", "wait 3",
+				"tap uiLogin OnClickGuest", "wait 2", "tap uiLogin OnClickTabToStart", "wait 5");
 		}
 
 		protected static int FreePort()
