@@ -50,6 +50,10 @@ namespace example
 			case "wait":
 				Host.Run(float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture));
 				break;
+			case "away":	// the app is in the background that long, then one frame runs
+				Host.Away(float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture));
+				Host.Frame();
+				break;
 			case "key":
 				Host.PressKey(Enum.Parse<KeyCode>(words[1]));
 				Host.Frame();
@@ -63,7 +67,7 @@ namespace example
 			case "quit":
 				return false;
 			default:
-				output.WriteLine("commands: tap <object> <method> [argument], wait <seconds>, show, key <KeyCode>, quit");
+				output.WriteLine("commands: tap <object> <method> [argument], wait <seconds>, away <seconds>, show, key <KeyCode>, quit");
 				break;
 			}
 			return true;

@@ -28,6 +28,10 @@ namespace example
 			// The sign-in buttons move in and out and carry their Button (OnClickGuest disables it).
 			foreach (var name in new[] { "_btn_facebook", "_btn_google", "_btn_guest" })
 				Host.Get<uiTransBase>(login, name).gameObject.AddComponent<Button>();
+			// The pop-ups' texts sit in their pop-ups, which hide them.
+			foreach (var pair in new[] { "_pop_notice:_sc_notice", "_pop_notice:_txt_notice", "_pop_under_attack:_txt_under_attack",
+				"_pop_under_attack:_txt_under_attack_time", "_pop_reload:_txt_reload", "_pop_lowversion:_txt_lowversion" })
+				Host.Get<Component>(login, pair.Split(':')[1]).transform.SetParent(Host.Get<uiTransBase>(login, pair.Split(':')[0]).transform, false);
 			OkCancel(Host.Get<popOKCancel>(login, "_pop_okcancel"));
 		}
 
@@ -47,6 +51,14 @@ namespace example
 			var game_cam = cam.AddComponent<uiGameCamera>();
 			Host.Set(world, "_cam_world", game_cam);
 			Host.Set(game_cam, "_tr_battle_base", battle_base.transform);
+			// The map view: the camera looks straight down on the map's centre (north up), so a touch
+			// at the screen's centre falls on what lies at the map's centre.
+			cam.transform.position = new Vector3(0, 600, 0);
+			cam.transform.rotation = Quaternion.Euler(90, 0, 0);
+			Host.Wire(world.gameObject);
+			var normal = Host.Get<Transform>(world, "_tr_cam_world_normal");
+			normal.position = cam.transform.position;
+			normal.rotation = cam.transform.rotation;
 			new GameObject("PrefabCacher").AddComponent<PrefabCacher>();
 			new GameObject("EventSystem").AddComponent<EventSystem>();
 
@@ -57,16 +69,29 @@ namespace example
 			Template<grpUsedTroopEntry>(Host.Get<object>(battle, "_grp_result"), "_obj_unit");
 			Size(Host.Get<object>(battle, "_grp_rate"), "_img_backs", 3);
 			Size(Host.Get<object>(battle, "_grp_rate"), "_img_stars", 3);
+			// The start, result and ally pop-ups hold the texts and lists of their groups.
+			foreach (var name in new[] { "_grp_start", "_grp_result", "_ally_left", "_ally_right" })
+			{
+				var pop = Host.Get<uiTransBase>(Host.Get<object>(battle, name), "_pop").transform;
+				for (var group = pop.parent; group.childCount > 1; )
+					group.GetChild(group.GetChild(0) == pop ? 1 : 0).SetParent(pop, false);
+			}
+			// The rank points on offer sit in their group, which an NPC battle hides.
+			var plunder = Host.Get<object>(battle, "_grp_plunder");
+			Host.Get<Text>(plunder, "_txt_rank").transform.SetParent(Host.Get<GameObject>(plunder, "_grp_rank").transform, false);
 
 			// uiMain: its pop-ups, its lists' row templates and the pop-ups' own templates.
 			var main = UIRoot("uiMain").AddComponent<uiMain>();
 			Host.Wire(main.gameObject);
 			Template<grpBuildingEntry>(main, "_obj_building");
-			Template<grpTrainingEntry>(Wired(Template<grpAcademyEntry>(main, "_obj_academy")), "_obj_train");
+			var academy = Wired(Template<grpAcademyEntry>(main, "_obj_academy"));
+			Template<grpTrainingEntry>(academy, "_obj_train");
+			Under(academy, "_btn_endnow", "_txt_endnow");
 			Template<grpCampEntry>(main, "_obj_camp");
 			Template<grpProduceEntry>(main, "_obj_produce");
 			Template<grpStorageEntry>(main, "_obj_storage");
 			Size(Wired(Template<grpTowerEntry>(main, "_obj_tower")), "_img_slots", 6);
+			TowerProgress(main, "_obj_tower");
 			Template<grpTroopEntry>(main, "_obj_troop");
 			Template<grpAllyEntry>(main, "_obj_ally");
 			Template<grpPlunderEntry>(main, "_obj_plunder");
@@ -78,12 +103,37 @@ namespace example
 			Size(building, "_grp_descs", 2);
 			Size(building, "_grp_needs", 2);
 			IconAndText(Host.Get<GameObject>(Host.Get<object>(building, "_grp_unlock"), "_obj_unlock"));
+			Host.Wire(building.gameObject);
+			// Each group's parts sit in its group object, the description rows in _grp_desc, which hide them.
+			var warn = Host.Get<popBuilding.grpWarning>(building, "_grp_warn");
+			warn._txt_warning.transform.SetParent(warn._group.transform, false);
+			var unlock = Host.Get<popBuilding.grpUnlock>(building, "_grp_unlock");
+			foreach (var part in new[] { unlock._scr_unlocks.transform, unlock._tr_view, unlock._obj_unlock.transform })
+				part.SetParent(unlock._group.transform, false);
+			foreach (var desc in Host.Get<popBuilding.grpOneDesc[]>(building, "_grp_descs"))
+			{
+				desc._txt_name.transform.SetParent(desc._group.transform, false);
+				desc._txt_value.transform.SetParent(desc._group.transform, false);
+				desc._group.transform.parent.SetParent(Host.Get<GameObject>(building, "_grp_desc").transform, false);
+			}
+			foreach (var need in Host.Get<popBuilding.grpNeed[]>(building, "_grp_needs"))
+			{
+				need._icn_goods.transform.SetParent(need._group.transform, false);
+				need._txt_value.transform.SetParent(need._group.transform, false);
+			}
 			var training = Host.Get<popTraining>(main, "_pop_training");
 			Template<grpTrainingEntry>(training, "_obj_train");
-			Template<grpUnitEntry>(training, "_obj_unit");
+			var unit = Wired(Template<grpUnitEntry>(training, "_obj_unit"));
+			Under(Host.Get<object>(unit, "_grp_need1"), "_group", "_icn_goods", "_txt_value");
+			Under(Host.Get<object>(unit, "_grp_need2"), "_group", "_icn_goods", "_txt_value");
+			Under(training, "_btn_endnow", "_txt_endnow");
+			var troops_info = Host.Get<popTroopsInfo>(main, "_pop_troops_info");
+			Under(troops_info, "_grp_buy1", "_icn_buy1_type", "_icn_buy1_value");
+			Under(troops_info, "_grp_buy2", "_icn_buy2_type", "_icn_buy2_value");
 			var deploy = Host.Get<popDeployTower>(main, "_pop_deploy_tower");
 			Size(deploy, "_slots", 6);
 			Size(Wired(Template<grpTowerEntry>(deploy, "_obj_towers")), "_img_slots", 6);
+			TowerProgress(deploy, "_obj_towers");
 			Template<grpSendUnit>(Host.Get<popSendTroops>(main, "_pop_send_troops"), "_obj_unit");
 			IconAndText(Host.Get<GameObject>(Host.Get<popComplete>(main, "_pop_complete"), "_obj_unlock"));
 			var mail = Host.Get<popMail>(main, "_pop_mail");
@@ -95,6 +145,7 @@ namespace example
 			var log = Wired(contents[1].AddComponent<grpPlunderLogEntry>());
 			Size(log, "_stars", 3);
 			IconAndText(Host.Get<GameObject>(log, "_obj_units"));
+			Tabs(Host.Get<Toggle[]>(mail, "_tab_contenst"), mail.OnContentsToggle);
 
 			// The pop-ups only HUD buttons open: popProfile and popOption start hidden.
 			var profile = Wired(Child(main.gameObject, "popProfile").AddComponent<popProfile>());
@@ -104,6 +155,11 @@ namespace example
 			var profile_contents = Host.Get<GameObject[]>(profile, "_obj_contents");
 			profile_contents[0].AddComponent<grpAchievement>();
 			profile_contents[2].AddComponent<grpGameFriend>();
+			Tabs(Host.Get<Toggle[]>(profile, "_tab_contenst"), profile.OnContentsToggle);
+			// The profile tab's portrait, texts and greeting sit in its group, which the other tabs hide.
+			var profile_group = Host.Get<object>(profile, "_grp_profile");
+			foreach (var name in new[] { "_img_portrait", "_txt_customer_name", "_txt_customer_code", "_txt_cur_rank_point", "_txt_best_rank_point", "_input_hello" })
+				Host.Get<Component>(profile_group, name).transform.SetParent(Host.Get<GameObject>(profile_group, "_group").transform, false);
 			profile.gameObject.SetActive(false);
 			var option = Child(main.gameObject, "popOption").AddComponent<popOption>();
 			// The language toggles sit in the language sub-pop-up.
@@ -114,6 +170,8 @@ namespace example
 			Host.Wire(option.gameObject);
 			LanguageToggle(languages, Language.ENGLISH, "lang_en");
 			LanguageToggle(languages, Language.KOREAN, "lang_ko");
+			Host.Get<Slider>(option, "_sld_bgm").onValueChanged.AddListener(v => option.OnChangeBGMValue());
+			Host.Get<Slider>(option, "_sld_fx").onValueChanged.AddListener(v => option.OnChangeFXValue());
 			option.gameObject.SetActive(false);
 
 			// The HUD buttons that open the hidden pop-ups and list panels.
@@ -188,7 +246,49 @@ namespace example
 		{
 			var toggle = Wired(Child(group, key).AddComponent<uiLanguageToggle>());
 			Host.Set(toggle, "_language", language);
+			toggle.group = group.GetComponent<ToggleGroup>();
 			Host.Get<Text>(toggle, "_txt_lang").text = key;
+		}
+
+		/// <summary>
+		/// Tab toggles in one group, the first on: a tap turning one on turns the others off and
+		/// tells the pop-up (its OnContentsToggle).
+		/// </summary>
+		static void Tabs(Toggle[] tabs, Action changed)
+		{
+			tabs[0].isOn = true;
+			foreach (var tab in tabs)
+			{
+				var on = tab;
+				on.onValueChanged.AddListener(value =>
+				{
+					if (!value)
+						return;
+					foreach (var other in tabs)
+						if (other != on)
+							other.isOn = false;
+					changed();
+				});
+			}
+		}
+
+		/// <summary>
+		/// A tower row's bar and timer sit in its progress group, which hides them.
+		/// </summary>
+		static void TowerProgress(object owner, string field)
+		{
+			var tower = Host.Get<GameObject>(owner, field).GetComponent<grpTowerEntry>();
+			foreach (var part in new[] { "_sld_progress", "_txt_progress" })
+				Host.Get<Component>(tower, part).transform.SetParent(Host.Get<GameObject>(tower, "_grp_progress").transform, false);
+		}
+
+		/// <summary>
+		/// Parts shown on a button or group object sit under it, so they hide with it.
+		/// </summary>
+		static void Under(object owner, string group, params string[] parts)
+		{
+			foreach (var part in parts)
+				Host.Get<Component>(owner, part).transform.SetParent(Host.Get<GameObject>(owner, group).transform, false);
 		}
 
 		static void HudButton(GameObject hud, string name, uiTransBase target)
@@ -203,6 +303,12 @@ namespace example
 		{
 			Host.Set(pop, "_grp_goods", new popOKCancel.grpGoods[3]);
 			Host.Wire(pop.gameObject);
+			// A goods row's icon and value sit in its group, which Show hides for no goods.
+			foreach (var goods in Host.Get<popOKCancel.grpGoods[]>(pop, "_grp_goods"))
+			{
+				goods._icn_goods.transform.SetParent(goods._group.transform, false);
+				goods._txt_value.transform.SetParent(goods._group.transform, false);
+			}
 		}
 	}
 }

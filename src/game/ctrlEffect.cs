@@ -9,9 +9,10 @@ namespace game
     {
         protected ParticleSystem[] _particles;
 
-        protected void Start()
+        protected void Awake()
         {
-            // Particles are gathered once at start; UpdateEntity depends on this running first.
+            // Particles are gathered once when the effect is added, since ctrlWorld may update it
+            // in the same frame, before any Start.
             _particles = this.gameObject.GetComponentsInChildren<ParticleSystem>();
         }
         public override void Release()

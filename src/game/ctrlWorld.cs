@@ -2033,7 +2033,7 @@ namespace game
                     for ( int i = 0; i < sqr.entries.Count; ++i )
                     {
                         var us = ((ctrlUnit)_update_entries[sqr.entries[i]]).unit_state;
-                        if ( us == ctrlUnit.UnitState.LineUp || us == ctrlUnit.UnitState.Idle )
+                        if ( us == ctrlUnit.UnitState.LineUp || us == ctrlUnit.UnitState.None )
                         {
                             cmpl = false;
                             break;

@@ -115,8 +115,8 @@ namespace ui
 
 			_building_bean = building_bean;
 			_mode = Mode.Upgrade;
-			AdjustMode ();
 			MoveIn ();
+			AdjustMode ();
 		}
 
 		public void ShowCancel (BuildingBean building_bean)
@@ -128,8 +128,8 @@ namespace ui
 
 			_building_bean = building_bean;
 			_mode = Mode.Cancel;
-			AdjustMode ();
 			MoveIn ();
+			AdjustMode ();
 		}
 
 		public void ShowBuild (BuildingBean building_bean)
@@ -141,8 +141,8 @@ namespace ui
 
 			_building_bean = building_bean;
 			_mode = Mode.Build;
-			AdjustMode ();
 			MoveIn ();
+			AdjustMode ();
 		}
 		
 		protected void AdjustMode ()

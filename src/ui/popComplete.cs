@@ -38,9 +38,9 @@ namespace ui
 		{
 			_building_bean = building_bean;
 
-			Adjust();
-
 			MoveIn();
+
+			Adjust();
 		}
 
 		protected void Adjust()

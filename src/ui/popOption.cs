@@ -68,7 +68,7 @@ namespace ui
             // The language sub-popup starts hidden. The toggles are cached once, so toggles added
             // under the group later are not picked up.
             this._pop_language.MoveOut();
-            this._toggles_language = this._toggle_language.gameObject.GetComponentsInChildren<uiLanguageToggle>();
+            this._toggles_language = this._toggle_language.gameObject.GetComponentsInChildren<uiLanguageToggle>(true);
         }
 
         public override bool MoveIn()

@@ -443,6 +443,8 @@ namespace ui
 		/// </summary>
 		protected void AdjustBuildings()
 		{
+			// The storage rows show the goods spread over the storages.
+			DataHelper.instance.CalculateStorageLoads();
 			IEnumerable<BuildingBean> beans = from bean in DataHelper.instance.it_buildings
 											  where bean.btype != (int)BuildType.Sham
 											  orderby bean.btype ascending, bean.bid ascending

@@ -709,19 +709,35 @@ public partial class GameServer
 		else if (idx == 0) p.ends[b.bid] = Now + UModel(b.queue[0].tid).needtime;
 	}
 
+	// Only the trainees that fit in the camps finish, priced as the client prices them: the head's
+	// remaining time first, up to the first entry of which no one fits.
 	void TrainEndNow(PlayerState p, BuildingBean b)
 	{
 		if (b == null || b.queue.Count == 0) return;
-		double remain = p.ends.GetValueOrDefault(b.bid, Now) - Now;
+		int room = Capacity(p) - Occupied(p);
+		double remain = 0;
+		var fit = new List<int>();
 		for (int i = 0; i < b.queue.Count; i++)
-			remain += UModel(b.queue[i].tid).needtime * (i == 0 ? b.queue[i].count - 1 : b.queue[i].count);
+		{
+			var um = UModel(b.queue[i].tid);
+			int n = Math.Min(b.queue[i].count, room / um.capacity);
+			if (n <= 0) break;
+			remain += i == 0 ? p.ends.GetValueOrDefault(b.bid, Now) - Now + um.needtime * (n - 1) : um.needtime * n;
+			room -= n * um.capacity;
+			fit.Add(n);
+		}
+		if (fit.Count == 0) return;
 		int cost = RemainToCash(remain);
 		if (p.cash < cost) return;
 		p.cash -= cost;
-		foreach (var t in b.queue)
-			p.units[t.tid] = p.units.GetValueOrDefault(t.tid) + t.count;
-		b.queue.Clear();
-		p.ends.Remove(b.bid);
+		for (int i = fit.Count - 1; i >= 0; i--)
+		{
+			var t = b.queue[i];
+			p.units[t.tid] = p.units.GetValueOrDefault(t.tid) + fit[i];
+			if ((t.count -= fit[i]) <= 0) b.queue.RemoveAt(i);
+		}
+		if (b.queue.Count == 0) p.ends.Remove(b.bid);
+		else p.ends[b.bid] = Now + UModel(b.queue[0].tid).needtime;
 	}
 
 	// One unit goes to the friend's castle as an ally.

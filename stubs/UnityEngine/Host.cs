@@ -29,6 +29,7 @@ namespace UnityEngine
 			EventSystems.EventSystem.Clear();
 			Input.Reset();
 			Random.InitState(0);
+			Time.away = 0;
 			Social.Active = null;
 			_openedUrls.Clear();
 			Directory.CreateDirectory(persistentDataPath);
@@ -69,6 +70,10 @@ namespace UnityEngine
 			for (int i = 0; i < frames && !Engine.hasQuit; i++) Engine.Frame();
 		}
 
+		/// The app is away (in the background, the phone asleep) for that long: no frame runs, but
+		/// Time.realtimeSinceStartup moves on, as the phone's clock does.
+		public static void Away(float seconds) { Time.away += seconds; }
+
 		public static void Touch() { Input.TouchNext(); }
 		public static void PressKey(KeyCode k) { Input.KeyNext(k); }
 
@@ -81,6 +86,7 @@ namespace UnityEngine
 			GameObject go = Engine.Find(nameOrPath);
 			if (go == null) return false;
 			Touch();
+			EventSystems.EventSystem._tapped = go;
 			if (!Engine.Deliver(go, method, arg, arg != null, true))
 				Debug.LogError("SendMessage " + method + " has no receiver!");
 			return true;

@@ -55,8 +55,9 @@ namespace UnityEngine
 		public static float time { get { return (float)(Engine.inFixed ? Engine.fixedTime : Engine.time); } }
 		/// The fixed step inside FixedUpdate, the frame time elsewhere.
 		public static float deltaTime { get { return Engine.inFixed ? Engine.FixedStep : Host.FrameTime; } }
-		/// Game time as well: it never follows the machine's clock.
-		public static float realtimeSinceStartup { get { return (float)Engine.time; } }
+		/// Game time as well: it never follows the machine's clock; plus the time the app spent away (Host.Away).
+		public static float realtimeSinceStartup { get { return (float)(Engine.time + away); } }
+		internal static double away;
 	}
 
 	public static class Debug
@@ -321,10 +322,14 @@ namespace UnityEngine
 			return path;
 		}
 
-		/// First active object by name, or by the end of its hierarchy path ("a/b/c"; "/a/b" from a root).
+		/// First active object by name, or by the end of its hierarchy path ("a/b/c"; "/a/b" from a root);
+		/// "name#3" is the third such object (rows cloned from one template share a name).
 		internal static GameObject Find(string nameOrPath)
 		{
 			if (string.IsNullOrEmpty(nameOrPath)) return null;
+			int nth, hash = nameOrPath.LastIndexOf('#');
+			if (hash > 0 && int.TryParse(nameOrPath.Substring(hash + 1), out nth)) nameOrPath = nameOrPath.Substring(0, hash);
+			else nth = 1;
 			bool fromRoot = nameOrPath.StartsWith("/");
 			string[] parts = nameOrPath.Trim('/').Split('/');
 			foreach (GameObject go in objects)
@@ -333,7 +338,7 @@ namespace UnityEngine
 				Transform t = go._transform;
 				int i = parts.Length - 1;
 				while (i > 0 && !ReferenceEquals(t._parent, null) && t._parent._gameObject._name == parts[i - 1]) { t = t._parent; i--; }
-				if (i == 0 && (!fromRoot || ReferenceEquals(t._parent, null))) return go;
+				if (i == 0 && (!fromRoot || ReferenceEquals(t._parent, null)) && --nth == 0) return go;
 			}
 			return null;
 		}
@@ -364,6 +369,8 @@ namespace UnityEngine
 				{
 					if (p.IsEnum) { arg = Enum.Parse(p, s, true); return true; }
 					if (p.IsPrimitive) { arg = Convert.ChangeType(s, p, System.Globalization.CultureInfo.InvariantCulture); return true; }
+					// "x,y" is a Vector2 (a map position: `tap OnlineMaps set_position 127,37.5`).
+					if (p == typeof(Vector2)) { string[] xy = s.Split(','); arg = new Vector2(float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture)); return true; }
 				}
 				catch (Exception) { }
 			}

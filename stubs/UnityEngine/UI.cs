@@ -46,17 +46,24 @@ namespace UnityEngine.EventSystems
 		protected virtual void OnDestroy() { }
 	}
 
-	/// No UI is laid out, so a UI raycast hits nothing.
+	/// No UI is laid out: a UI raycast hits only the UI object (one with a RectTransform) a tap
+	/// went to, in the frame the tap touches, so a tap on a button does not reach the map under it.
 	public class EventSystem : UIBehaviour
 	{
+		internal static GameObject _tapped;
 		static EventSystem _current;
 		public static EventSystem current { get { return Object.IsNull(_current) ? null : _current; } }
-		internal static void Clear() { _current = null; }
+		internal static void Clear() { _current = null; _tapped = null; }
 
 		void OnEnable() { _current = this; }
 		void OnDisable() { if (ReferenceEquals(_current, this)) _current = null; }
 
-		public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) { raycastResults.Clear(); }
+		public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
+		{
+			raycastResults.Clear();
+			if (Input.touchCount > 0 && !Object.IsNull(_tapped) && _tapped.activeInHierarchy && _tapped.transform is RectTransform)
+				raycastResults.Add(new RaycastResult { gameObject = _tapped });
+		}
 	}
 
 	public class PointerEventData
@@ -178,7 +185,23 @@ namespace UnityEngine.UI
 			{
 				if (_isOn == value) return;
 				_isOn = value;
+				// In a group one toggle is on at a time.
+				if (value && _group != null)
+					foreach (Toggle t in _group._toggles.ToArray())
+						if (t != this) t.isOn = false;
 				_onValueChanged.Invoke(value);
+			}
+		}
+
+		[NonSerialized] ToggleGroup _group;
+		public ToggleGroup group
+		{
+			get { return _group; }
+			set
+			{
+				if (_group != null) _group._toggles.Remove(this);
+				_group = value;
+				if (_group != null) _group._toggles.Add(this);
 			}
 		}
 
@@ -189,16 +212,40 @@ namespace UnityEngine.UI
 		}
 	}
 
-	public class ToggleGroup : UIBehaviour { }
+	public class ToggleGroup : UIBehaviour
+	{
+		[NonSerialized] internal readonly List<Toggle> _toggles = new List<Toggle>();
+	}
 
 	public class Slider : Selectable
 	{
+		public class SliderEvent : UnityEvent<float> { }
+
 		internal float _minValue = 0f, _maxValue = 1f, _value;
-		public float value { get { return _value; } set { _value = Mathf.Clamp(value, _minValue, _maxValue); } }
+		[NonSerialized] SliderEvent _onValueChanged = new SliderEvent();
+
+		public SliderEvent onValueChanged { get { return _onValueChanged; } internal set { _onValueChanged = value; } }
+		public float value
+		{
+			get { return _value; }
+			set
+			{
+				float v = Mathf.Clamp(value, _minValue, _maxValue);
+				if (_value == v) return;
+				_value = v;
+				_onValueChanged.Invoke(v);
+			}
+		}
 		public float normalizedValue
 		{
 			get { return _maxValue == _minValue ? 0f : (_value - _minValue) / (_maxValue - _minValue); }
 			set { this.value = _minValue + (_maxValue - _minValue) * Mathf.Clamp01(value); }
+		}
+
+		/// A drag moves the handle to that point of the bar (0..1): `tap <slider> OnDrag 0.3`.
+		public void OnDrag(float normalized)
+		{
+			if (interactable) normalizedValue = normalized;
 		}
 	}
 

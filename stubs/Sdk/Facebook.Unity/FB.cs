@@ -1,6 +1,7 @@
 // Stand-in for the Facebook SDK for Unity (Facebook.Unity): sign-in plain stand-in. Init calls back,
 // a login signs in a local user whose id comes from the setting FB_USER_ID (env var, default
-// "100000000000001"), graph queries answer an empty list, AppInvite and token refresh call back.
+// "100000000000001"), graph queries answer an empty list, AppInvite is logged and calls back as token
+// refresh does.
 // Nothing reaches Facebook.
 using System;
 using System.Collections.Generic;
@@ -96,6 +97,7 @@ namespace Facebook.Unity
 		{
 			public static void AppInvite(Uri appLinkUrl, Uri previewImageUrl, FacebookDelegate<IResult> callback)
 			{
+				UnityEngine.Debug.Log("Facebook: AppInvite " + appLinkUrl);
 				if (callback != null)
 					callback(new Result { RawResult = "{}" });
 			}

@@ -1,8 +1,9 @@
 // Stand-in for Google Play Games for Unity (GooglePlayGames): sign-in plain stand-in.
 // PlayGamesPlatform.Activate() makes it UnityEngine.Social's active platform; Authenticate signs in
 // a local user whose id and name come from the settings GOOGLE_USER_ID / GOOGLE_USER_NAME (env vars,
-// defaults "g00000000000000000001" / "Local Player") and calls back; achievements and scores are
-// recorded in memory; the UI calls do nothing. Nothing reaches Google.
+// defaults "g00000000000000000001" / "Local Player") and calls back; the game's achievements are the
+// ids in the setting GOOGLE_ACHIEVEMENTS; progress and scores are recorded in memory; the UI calls
+// are only logged. Nothing reaches Google.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -61,8 +62,13 @@ namespace GooglePlayGames
 			return platform;
 		}
 
+		// The game's achievements as the platform defines them: the ids in the setting
+		// GOOGLE_ACHIEVEMENTS (comma-separated, default none) at 0 %, and any reported since.
 		public void LoadAchievements(Action<IAchievement[]> callback)
 		{
+			foreach (var id in Setting("GOOGLE_ACHIEVEMENTS", "").Split(',', StringSplitOptions.RemoveEmptyEntries))
+				if (_achievements.Find(x => x.id == id) == null)
+					_achievements.Add(new Achievement { id = id });
 			if (callback != null)
 				callback(achievements);
 		}
@@ -93,10 +99,11 @@ namespace GooglePlayGames
 
 		public void ShowAchievementsUI()
 		{
+			Debug.Log("GooglePlayGames: achievements UI");
 		}
-
 		public void ShowLeaderboardUI()
 		{
+			Debug.Log("GooglePlayGames: leaderboard UI");
 		}
 
 		static string Setting(string name, string fallback)

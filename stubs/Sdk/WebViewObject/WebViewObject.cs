@@ -1,6 +1,7 @@
 // Stand-in for the native web view plugin (WebViewObject): a browser plain stand-in. Init keeps the
 // callbacks, LoadURL records the URL and calls the loaded callback; visibility, margins and
-// navigation calls are recorded (in _calls, plus the current state). No page is fetched or shown.
+// navigation calls are recorded (in _calls, plus the current state). No page is fetched; the page
+// it would show is logged.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -79,6 +80,8 @@ public class WebViewObject : MonoBehaviour
 
 	void Loaded()
 	{
+		// The page the native view would show, for the start's screen.
+		Debug.Log("WebViewObject: " + url);
 		if (_on_loaded != null)
 			_on_loaded(url);
 	}
