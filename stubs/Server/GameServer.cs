@@ -27,7 +27,7 @@ public partial class GameServer
 	public string MinAppVersion;				// a client whose APP-Version is lower gets "low_app_version"
 	public string StoreUrl = "https://store.example/app";	// the store link sent with "low_app_version"
 	public string ModelTime;					// sent in every reply; changing it makes clients reload
-	public Func<double> Clock;					// seconds; the machine's clock unless a test sets it (e.g. to the engine's time)
+	public Func<double> Clock;					// seconds; the game time the last request carried (X-Game-Clock) unless a test sets it
 
 	public const string STANDIN = "P-STANDIN";	// the stand-in castle every player can attack
 	public readonly Dictionary<string, DeviceState> Devices = new Dictionary<string, DeviceState>();
@@ -45,7 +45,7 @@ public partial class GameServer
 	HttpListener _listener;
 	Thread _thread;
 	int _serial;
-	double _now, _last_clock;
+	double _now, _last_clock, _game_clock;
 
 	// Server time only runs forward: it advances by what Clock advanced, and a Clock that starts
 	// over (an engine reset) goes on from where it was.
@@ -85,8 +85,7 @@ public partial class GameServer
 
 	GameServer()
 	{
-		var watch = Stopwatch.StartNew();
-		Clock = () => watch.Elapsed.TotalSeconds;
+		Clock = () => _game_clock;
 
 		string text;
 		using (var s = typeof(GameServer).Assembly.GetManifestResourceStream("models.xml"))
@@ -188,7 +187,13 @@ public partial class GameServer
 				byte[] body;
 				if (ctx.Request.HttpMethod == "POST" && ctx.Request.Url.AbsolutePath == "/game/GameAction.do")
 				{
-					lock (this) body = Act(HttpUtility.ParseQueryString(text));
+					lock (this)
+					{
+						double clock;
+						if (double.TryParse(ctx.Request.Headers["X-Game-Clock"], NumberStyles.Float, CultureInfo.InvariantCulture, out clock))
+							_game_clock = clock;
+						body = Act(HttpUtility.ParseQueryString(text));
+					}
 					ctx.Response.ContentType = "text/xml; charset=utf-8";
 				}
 				else

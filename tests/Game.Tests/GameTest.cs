@@ -25,8 +25,6 @@ namespace Game.Tests
 			{
 				var port = FreePort();
 				_server = GameServer.Start(port);
-				// Server time runs with the game's time, so timed builds and training finish in Host.Run.
-				_server.Clock = () => Time.realtimeSinceStartup;
 				Environment.SetEnvironmentVariable("GAME_SERVER", "http://127.0.0.1:" + port + "/");
 			}
 			var last = _data;
