@@ -9,8 +9,8 @@ namespace game
 	/// </summary>
 	public class Field : MonoBehaviour
 	{
-		public const int TILE_COUNT = 32;
-		public const float TILE_SIZE = 13f;
+		protected const int TILE_COUNT = 32;
+		protected const float TILE_SIZE = 13f;
 
 		protected static Field _instance = null;
 		public static Field instance

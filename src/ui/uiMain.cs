@@ -742,7 +742,7 @@ namespace ui
 			_pop_okcancel.Show(title, message, popOKCancel.OK);
 		}
 
-		public void OnClickReload()
+		protected void OnClickReload()
 		{
 			SceneLoader.LoadScene("Login");
 		}

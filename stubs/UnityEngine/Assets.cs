@@ -182,13 +182,10 @@ namespace UnityEngine
 
 	public class AudioClip : Object
 	{
-		internal float _length;
 	}
 
 	public class AudioSource : Behaviour
 	{
-		[NonSerialized] bool _playing;
-		[NonSerialized] double _started;
 		internal AudioClip _clip;
 		internal float _volume = 1f;
 		internal bool _loop;
@@ -196,11 +193,8 @@ namespace UnityEngine
 		public AudioClip clip { get { return _clip; } set { _clip = value; } }
 		public float volume { get { return _volume; } set { _volume = Mathf.Clamp01(value); } }
 		public bool loop { get { return _loop; } set { _loop = value; } }
-		/// Playing while looping, else for the clip's length (a blank clip has none).
-		public bool isPlaying { get { return _playing && !Object.IsNull(_clip) && (_loop || Engine.time < _started + _clip._length); } }
-		public void Play() { _playing = true; _started = Engine.time; }
-		public void Stop() { _playing = false; }
-		public void PlayOneShot(AudioClip clip) { }
+		public void Play() { }
+		public void Stop() { }
 		public void PlayOneShot(AudioClip clip, float volumeScale) { }
 	}
 

@@ -43,8 +43,6 @@ namespace UnityEngine
 			}
 		}
 
-		public static void Seed(int seed) { Random.InitState(seed); }
-
 		/// `build` creates the scene's root objects; nothing wakes while it runs. Then the serialized
 		/// fields are wired, and Awake/OnEnable run on every active object.
 		public static void RegisterScene(string name, Action build) { Engine.scenes[name] = build; }

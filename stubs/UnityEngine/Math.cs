@@ -287,7 +287,7 @@ namespace UnityEngine
 		public override string ToString() { return string.Format("RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a); }
 	}
 
-	/// Seedable: Host.Reset seeds it (see Host.Seed).
+	/// Seedable: Host.Reset seeds it.
 	public static class Random
 	{
 		internal static System.Random _rng = new System.Random(0);
