@@ -123,7 +123,7 @@ namespace game
                     {
                         // Hit events are batched: at most one every 5 seconds of battle time,
                         // except the killing blow is sent at once.
-                        if (ctrlWorld.instance.battle_time - _last_send >= 5.0f || _cur_hp <= 0)
+                        if (_last_send - ctrlWorld.instance.battle_time >= 5.0f || _cur_hp <= 0)
                         {
                             evtCastleHitted aevt = new evtCastleHitted();
                             aevt.time = _last_send = ctrlWorld.instance.battle_time;

@@ -109,6 +109,8 @@ namespace Game.Tests
 				Assert.Equal(200, battle.gold);
 				Assert.Equal(20, battle.rank);
 				Assert.Equal(0, Me().units.GetValueOrDefault(10100));
+				// Castle hits went out while it stood (one batch at most every 5 s), not only with its fall.
+				Assert.True(battle.events.Sum(e => e.Split("\"evtCastleHitted\"").Length - 1) > 1);
 			}
 
 			// Closing the result goes back to the map through the loading screen.
