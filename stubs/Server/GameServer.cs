@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -27,7 +26,6 @@ public partial class GameServer
 	public string MinAppVersion;				// a client whose APP-Version is lower gets "low_app_version"
 	public string StoreUrl = "https://store.example/app";	// the store link sent with "low_app_version"
 	public string ModelTime;					// sent in every reply; changing it makes clients reload
-	public Func<double> Clock;					// seconds; the game time the last request carried (X-Game-Clock) unless a test sets it
 
 	public const string STANDIN = "P-STANDIN";	// the stand-in castle every player can attack
 	public readonly Dictionary<string, DeviceState> Devices = new Dictionary<string, DeviceState>();
@@ -45,19 +43,25 @@ public partial class GameServer
 	HttpListener _listener;
 	Thread _thread;
 	int _serial;
-	double _now, _last_clock, _game_clock;
+	double _now;
+	readonly Dictionary<string, double[]> _clocks = new Dictionary<string, double[]>();	// game -> { its time, server time then, its last time }
 
-	// Server time only runs forward: it advances by what Clock advanced, and a Clock that starts
-	// over (an engine reset) goes on from where it was.
-	public double Now
+	// Server time, in seconds: it keeps time with the games. Each request carries its game's time
+	// (X-Game-Clock: "<game> <seconds>"); server time moves on to where that game's time has gone
+	// since it was first seen, or since it started over (an engine reset), and never back.
+	public double Now { get { return _now; } }
+
+	void Tick(string clock)
 	{
-		get
-		{
-			double c = Clock();
-			_now += c >= _last_clock ? c - _last_clock : c;
-			_last_clock = c;
-			return _now;
-		}
+		string[] w = (clock ?? "").Split(' ');
+		double t;
+		if (w.Length != 2 || !double.TryParse(w[1], NumberStyles.Float, CultureInfo.InvariantCulture, out t))
+			return;
+		double[] c;
+		if (!_clocks.TryGetValue(w[0], out c) || t < c[2])
+			_clocks[w[0]] = c = new double[] { t, _now, t };
+		c[2] = t;
+		_now = Math.Max(_now, c[1] + t - c[0]);
 	}
 
 	public static GameServer Start(int port)
@@ -85,7 +89,6 @@ public partial class GameServer
 
 	GameServer()
 	{
-		Clock = () => _game_clock;
 
 		string text;
 		using (var s = typeof(GameServer).Assembly.GetManifestResourceStream("models.xml"))
@@ -189,9 +192,7 @@ public partial class GameServer
 				{
 					lock (this)
 					{
-						double clock;
-						if (double.TryParse(ctx.Request.Headers["X-Game-Clock"], NumberStyles.Float, CultureInfo.InvariantCulture, out clock))
-							_game_clock = clock;
+						Tick(ctx.Request.Headers["X-Game-Clock"]);
 						body = Act(HttpUtility.ParseQueryString(text));
 					}
 					ctx.Response.ContentType = "text/xml; charset=utf-8";

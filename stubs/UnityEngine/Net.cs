@@ -68,7 +68,7 @@ namespace UnityEngine
 				var req = new HttpRequestMessage(postData == null ? HttpMethod.Get : HttpMethod.Post, uri);
 				if (postData != null) req.Content = new ByteArrayContent(postData);
 				// The game's time goes with each request, so the server stand-in keeps time with the game.
-				req.Headers.TryAddWithoutValidation("X-Game-Clock", Time.realtimeSinceStartup.ToString(System.Globalization.CultureInfo.InvariantCulture));
+				req.Headers.TryAddWithoutValidation("X-Game-Clock", Environment.ProcessId + " " + Time.realtimeSinceStartup.ToString(System.Globalization.CultureInfo.InvariantCulture));
 				if (headers != null)
 					foreach (KeyValuePair<string, string> h in headers)
 					{
