@@ -29,9 +29,10 @@ namespace example
 			foreach (var name in new[] { "_btn_facebook", "_btn_google", "_btn_guest" })
 				Host.Get<uiTransBase>(login, name).gameObject.AddComponent<Button>();
 			// The pop-ups' texts sit in their pop-ups, which hide them.
-			foreach (var pair in new[] { "_pop_notice:_sc_notice", "_pop_notice:_txt_notice", "_pop_under_attack:_txt_under_attack",
-				"_pop_under_attack:_txt_under_attack_time", "_pop_reload:_txt_reload", "_pop_lowversion:_txt_lowversion" })
-				Host.Get<Component>(login, pair.Split(':')[1]).transform.SetParent(Host.Get<uiTransBase>(login, pair.Split(':')[0]).transform, false);
+			Under(login, "_pop_notice", "_sc_notice", "_txt_notice");
+			Under(login, "_pop_under_attack", "_txt_under_attack", "_txt_under_attack_time");
+			Under(login, "_pop_reload", "_txt_reload");
+			Under(login, "_pop_lowversion", "_txt_lowversion");
 			OkCancel(Host.Get<popOKCancel>(login, "_pop_okcancel"));
 		}
 
@@ -78,7 +79,7 @@ namespace example
 			}
 			// The rank points on offer sit in their group, which an NPC battle hides.
 			var plunder = Host.Get<object>(battle, "_grp_plunder");
-			Host.Get<Text>(plunder, "_txt_rank").transform.SetParent(Host.Get<GameObject>(plunder, "_grp_rank").transform, false);
+			Under(plunder, "_grp_rank", "_txt_rank");
 
 			// uiMain: its pop-ups, its lists' row templates and the pop-ups' own templates.
 			var main = UIRoot("uiMain").AddComponent<uiMain>();
@@ -90,8 +91,7 @@ namespace example
 			Template<grpCampEntry>(main, "_obj_camp");
 			Template<grpProduceEntry>(main, "_obj_produce");
 			Template<grpStorageEntry>(main, "_obj_storage");
-			Size(Wired(Template<grpTowerEntry>(main, "_obj_tower")), "_img_slots", 6);
-			TowerProgress(main, "_obj_tower");
+			TowerRow(main, "_obj_tower");
 			Template<grpTroopEntry>(main, "_obj_troop");
 			Template<grpAllyEntry>(main, "_obj_ally");
 			Template<grpPlunderEntry>(main, "_obj_plunder");
@@ -105,22 +105,15 @@ namespace example
 			IconAndText(Host.Get<GameObject>(Host.Get<object>(building, "_grp_unlock"), "_obj_unlock"));
 			Host.Wire(building.gameObject);
 			// Each group's parts sit in its group object, the description rows in _grp_desc, which hide them.
-			var warn = Host.Get<popBuilding.grpWarning>(building, "_grp_warn");
-			warn._txt_warning.transform.SetParent(warn._group.transform, false);
-			var unlock = Host.Get<popBuilding.grpUnlock>(building, "_grp_unlock");
-			foreach (var part in new[] { unlock._scr_unlocks.transform, unlock._tr_view, unlock._obj_unlock.transform })
-				part.SetParent(unlock._group.transform, false);
+			Under(Host.Get<popBuilding.grpWarning>(building, "_grp_warn"), "_group", "_txt_warning");
+			Under(Host.Get<popBuilding.grpUnlock>(building, "_grp_unlock"), "_group", "_scr_unlocks", "_tr_view", "_obj_unlock");
 			foreach (var desc in Host.Get<popBuilding.grpOneDesc[]>(building, "_grp_descs"))
 			{
-				desc._txt_name.transform.SetParent(desc._group.transform, false);
-				desc._txt_value.transform.SetParent(desc._group.transform, false);
+				Under(desc, "_group", "_txt_name", "_txt_value");
 				desc._group.transform.parent.SetParent(Host.Get<GameObject>(building, "_grp_desc").transform, false);
 			}
 			foreach (var need in Host.Get<popBuilding.grpNeed[]>(building, "_grp_needs"))
-			{
-				need._icn_goods.transform.SetParent(need._group.transform, false);
-				need._txt_value.transform.SetParent(need._group.transform, false);
-			}
+				Under(need, "_group", "_icn_goods", "_txt_value");
 			var training = Host.Get<popTraining>(main, "_pop_training");
 			Template<grpTrainingEntry>(training, "_obj_train");
 			var unit = Wired(Template<grpUnitEntry>(training, "_obj_unit"));
@@ -132,8 +125,7 @@ namespace example
 			Under(troops_info, "_grp_buy2", "_icn_buy2_type", "_icn_buy2_value");
 			var deploy = Host.Get<popDeployTower>(main, "_pop_deploy_tower");
 			Size(deploy, "_slots", 6);
-			Size(Wired(Template<grpTowerEntry>(deploy, "_obj_towers")), "_img_slots", 6);
-			TowerProgress(deploy, "_obj_towers");
+			TowerRow(deploy, "_obj_towers");
 			Template<grpSendUnit>(Host.Get<popSendTroops>(main, "_pop_send_troops"), "_obj_unit");
 			IconAndText(Host.Get<GameObject>(Host.Get<popComplete>(main, "_pop_complete"), "_obj_unlock"));
 			var mail = Host.Get<popMail>(main, "_pop_mail");
@@ -157,9 +149,7 @@ namespace example
 			profile_contents[2].AddComponent<grpGameFriend>();
 			Tabs(Host.Get<Toggle[]>(profile, "_tab_contenst"), profile.OnContentsToggle);
 			// The profile tab's portrait, texts and greeting sit in its group, which the other tabs hide.
-			var profile_group = Host.Get<object>(profile, "_grp_profile");
-			foreach (var name in new[] { "_img_portrait", "_txt_customer_name", "_txt_customer_code", "_txt_cur_rank_point", "_txt_best_rank_point", "_input_hello" })
-				Host.Get<Component>(profile_group, name).transform.SetParent(Host.Get<GameObject>(profile_group, "_group").transform, false);
+			Under(Host.Get<object>(profile, "_grp_profile"), "_group", "_img_portrait", "_txt_customer_name", "_txt_customer_code", "_txt_cur_rank_point", "_txt_best_rank_point", "_input_hello");
 			profile.gameObject.SetActive(false);
 			var option = Child(main.gameObject, "popOption").AddComponent<popOption>();
 			// The language toggles sit in the language sub-pop-up.
@@ -273,22 +263,28 @@ namespace example
 		}
 
 		/// <summary>
-		/// A tower row's bar and timer sit in its progress group, which hides them.
+		/// A tower row template: six slot images, its bar and timer in its progress group, which hides them.
 		/// </summary>
-		static void TowerProgress(object owner, string field)
+		static void TowerRow(object owner, string field)
 		{
-			var tower = Host.Get<GameObject>(owner, field).GetComponent<grpTowerEntry>();
-			foreach (var part in new[] { "_sld_progress", "_txt_progress" })
-				Host.Get<Component>(tower, part).transform.SetParent(Host.Get<GameObject>(tower, "_grp_progress").transform, false);
+			var tower = Wired(Template<grpTowerEntry>(owner, field));
+			Size(tower, "_img_slots", 6);
+			Under(tower, "_grp_progress", "_sld_progress", "_txt_progress");
 		}
 
 		/// <summary>
-		/// Parts shown on a button or group object sit under it, so they hide with it.
+		/// Parts shown on a pop-up, button or group object sit under it, so they hide with it.
 		/// </summary>
 		static void Under(object owner, string group, params string[] parts)
 		{
+			var parent = TransformOf(Host.Get<object>(owner, group));
 			foreach (var part in parts)
-				Host.Get<Component>(owner, part).transform.SetParent(Host.Get<GameObject>(owner, group).transform, false);
+				TransformOf(Host.Get<object>(owner, part)).SetParent(parent, false);
+		}
+
+		static Transform TransformOf(object go_or_component)
+		{
+			return go_or_component is GameObject go ? go.transform : ((Component)go_or_component).transform;
 		}
 
 		static void HudButton(GameObject hud, string name, uiTransBase target)
@@ -305,10 +301,7 @@ namespace example
 			Host.Wire(pop.gameObject);
 			// A goods row's icon and value sit in its group, which Show hides for no goods.
 			foreach (var goods in Host.Get<popOKCancel.grpGoods[]>(pop, "_grp_goods"))
-			{
-				goods._icn_goods.transform.SetParent(goods._group.transform, false);
-				goods._txt_value.transform.SetParent(goods._group.transform, false);
-			}
+				Under(goods, "_group", "_icn_goods", "_txt_value");
 		}
 	}
 }

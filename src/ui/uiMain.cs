@@ -314,8 +314,13 @@ namespace ui
 			_txt_alias.text = DataHelper.playerAlias;
 			_txt_level.text = "Lv." + DataHelper.instance.level;
 			_txt_builders.text = (DataHelper.instance.builder_count - DataHelper.instance.builder_busy_count) + " / " + DataHelper.instance.builder_count;
-			_txt_troop_load.text = StringHelper.MakeCommaNumber(TrainingQueue.instance.unit_occupied) + " / " + StringHelper.MakeCommaNumber(TrainingQueue.instance.unit_capacity);
+			AdjustTroopLoad();
 			OnGoodsChanged();
+		}
+
+		protected void AdjustTroopLoad()
+		{
+			_txt_troop_load.text = StringHelper.MakeCommaNumber(TrainingQueue.instance.unit_occupied) + " / " + StringHelper.MakeCommaNumber(TrainingQueue.instance.unit_capacity);
 		}
 
 		public void PlayUXSound(string key)
@@ -544,7 +549,7 @@ namespace ui
 				}
 			}
 
-			_txt_troop_load.text = StringHelper.MakeCommaNumber(TrainingQueue.instance.unit_occupied) + " / " + StringHelper.MakeCommaNumber(TrainingQueue.instance.unit_capacity);
+			AdjustTroopLoad();
 		}
 
 		//===================================================
