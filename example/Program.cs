@@ -31,7 +31,7 @@ namespace example
 		}
 
 		/// <summary>
-		/// Runs one command line; false on `quit`.
+		/// Runs one command line; false on `quit` and once the game has quit.
 		/// </summary>
 		public static bool Do(string line, TextWriter output)
 		{
@@ -59,8 +59,8 @@ namespace example
 				Host.Frame();
 				break;
 			case "show":
-				foreach (var text in Host.ActiveTexts().Where(t => !string.IsNullOrEmpty(t.text)))
-					output.WriteLine(Host.PathOf(text.gameObject) + ": " + text.text.Replace("\n", "\\n"));
+				foreach (var shown in Host.ShownTexts().Where(s => s.text.Length > 0))
+					output.WriteLine(Host.PathOf(shown.component.gameObject) + ": " + shown.text.Replace("\n", "\\n"));
 				foreach (var log in Host.TakeLog())
 					output.WriteLine("log: " + log);
 				break;
@@ -70,7 +70,7 @@ namespace example
 				output.WriteLine("commands: tap <object> <method> [argument], wait <seconds>, away <seconds>, show, key <KeyCode>, quit");
 				break;
 			}
-			return true;
+			return !Host.HasQuit;
 		}
 	}
 }

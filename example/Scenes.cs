@@ -104,7 +104,7 @@ namespace example
 			Size(building, "_grp_needs", 2);
 			IconAndText(Host.Get<GameObject>(Host.Get<object>(building, "_grp_unlock"), "_obj_unlock"));
 			Host.Wire(building.gameObject);
-			// Each group's parts sit in its group object, the description rows in _grp_desc, which hide them.
+			// Each group's parts sit in its group object, the description rows in _grp_desc, the finish-now price on its button, which hide them.
 			Under(Host.Get<popBuilding.grpWarning>(building, "_grp_warn"), "_group", "_txt_warning");
 			Under(Host.Get<popBuilding.grpUnlock>(building, "_grp_unlock"), "_group", "_scr_unlocks", "_tr_view", "_obj_unlock");
 			foreach (var desc in Host.Get<popBuilding.grpOneDesc[]>(building, "_grp_descs"))
@@ -114,6 +114,7 @@ namespace example
 			}
 			foreach (var need in Host.Get<popBuilding.grpNeed[]>(building, "_grp_needs"))
 				Under(need, "_group", "_icn_goods", "_txt_value");
+			Under(building, "_btn_now", "_txt_now_price");
 			var training = Host.Get<popTraining>(main, "_pop_training");
 			Template<grpTrainingEntry>(training, "_obj_train");
 			var unit = Wired(Template<grpUnitEntry>(training, "_obj_unit"));

@@ -28,9 +28,13 @@ public partial class GameServer
 	public string ModelTime;					// sent in every reply; changing it makes clients reload
 
 	public const string STANDIN = "P-STANDIN";	// the stand-in castle every player can attack
+	const double DAY = 86400;					// friends' daily sends start again when the server's day turns
 	public readonly Dictionary<string, DeviceState> Devices = new Dictionary<string, DeviceState>();
 	public readonly Dictionary<string, PlayerState> Players = new Dictionary<string, PlayerState>();
 	public readonly List<Battle> Battles = new List<Battle>();
+
+	// The achievements the client reads (its leaderboards, the profile's best rank, production); a player holds these and those of the model data.
+	static readonly string[] ACHIEVE_KEYS = { "bestrank", "ut", "cprop", "plwin", "pldwin", "gldpd", "fdpd", "ttpd" };
 
 	// The 22 Models lists in the order of their idx.
 	static readonly string[] MODEL_LISTS = { "values", "exps", "buildings", "builders", "castles", "produces", "storages",
@@ -41,7 +45,6 @@ public partial class GameServer
 	readonly List<NewsModel> _news;
 	readonly Dictionary<string, Func<NameValueCollection, PlayerState, object>> _actions;
 	HttpListener _listener;
-	Thread _thread;
 	int _serial;
 	double _now;
 	readonly Dictionary<string, double[]> _clocks = new Dictionary<string, double[]>();	// game -> { its time, server time then, its last time }
@@ -70,15 +73,8 @@ public partial class GameServer
 		server._listener = new HttpListener();
 		server._listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
 		server._listener.Start();
-		server._thread = new Thread(server.Serve) { IsBackground = true, Name = "GameServer" };
-		server._thread.Start();
+		new Thread(server.Serve) { IsBackground = true, Name = "GameServer" }.Start();
 		return server;
-	}
-
-	public void Stop()
-	{
-		_listener.Close();
-		_thread.Join();
 	}
 
 	// Puts a player's base under raid for that many seconds, as if someone were attacking it.
@@ -132,7 +128,6 @@ public partial class GameServer
 			{ "InsertGoogle", InsertGoogleAction },
 			{ "InsertPlayer", InsertPlayerAction },
 			{ "LoginPlayer", LoginPlayerAction },
-			{ "LeaveDevice", (f, p) => Reply<LeaveDevice>(p) },
 			{ "PingPlayer", (f, p) => Reply<PingPlayer>(p) },
 			{ "CastleSetPosition", (f, p) => { p.x = F(f["x"]); p.y = F(f["y"]); var r = Reply<SetCastlePos>(p); r.x = p.x; r.y = p.y; return r; } },
 			{ "SearchMapCastles", MapCastlesAction },
@@ -359,8 +354,8 @@ public partial class GameServer
 		// A new player starts with everything but its towers built.
 		foreach (var b in p.buildings)
 			if (!IsTower(b.btype)) b.bstate = (int)BuildState.Normal;
-		foreach (var m in _models.achieves)
-			if (!p.achieves.ContainsKey(m.type)) p.achieves[m.type] = new Achieve { name = m.type };
+		foreach (var name in ACHIEVE_KEYS.Concat(_models.achieves.Select(m => m.type)))
+			if (!p.achieves.ContainsKey(name)) p.achieves[name] = new Achieve { name = name };
 		Players[p.pcode] = p;
 		return p;
 	}
@@ -396,6 +391,7 @@ public partial class GameServer
 		if (p == null) return Error("noplayer");
 		// The client replaces its buildings with this list.
 		p.known = new HashSet<int>(p.buildings.Select(b => b.bid));
+		p.login = Now;
 		var r = Reply<LoginPlayer>(p);
 		r.plundring = (float)Math.Max(0, p.raid_end - Now);
 		r.last_login = "";
@@ -425,6 +421,11 @@ public partial class GameServer
 	void Tick(PlayerState p)
 	{
 		double now = Now;
+		if (p.sent_day != (int)(now / DAY))
+		{
+			p.sent.Clear();
+			p.sent_day = (int)(now / DAY);
+		}
 		foreach (var b in p.buildings.ToList())
 		{
 			double end;
@@ -444,6 +445,7 @@ public partial class GameServer
 					break;
 				}
 				p.units[t.tid] = p.units.GetValueOrDefault(t.tid) + 1;
+				AddAchieve(p, "ut", 1);
 				if (--t.count <= 0) b.queue.RemoveAt(0);
 				if (b.queue.Count > 0) p.ends[b.bid] += UModel(b.queue[0].tid).needtime;
 			}
@@ -470,13 +472,20 @@ public partial class GameServer
 		}
 	}
 
+	// As on the client, a finished mine or orchard gives its batch at once and its next round counts from the end.
 	void Complete(PlayerState p, BuildingBean b)
 	{
 		if (b.bstate == (int)BuildState.Upgrading) b.btid = BModel(b.btid).nexttid;
 		b.bstate = (int)BuildState.Normal;
+		double end = Math.Min(p.ends.GetValueOrDefault(b.bid), Now);
 		p.ends.Remove(b.bid);
 		p.completed.Add(b.bid);
 		if (b.btype == (int)BuildType.Castle) Unlock(p);
+		if (b.btype == (int)BuildType.GoldMine || b.btype == (int)BuildType.FoodOrchard)
+		{
+			p.ends[b.bid] = end;
+			Produce(p, b, Now);
+		}
 	}
 
 	// Adds, as unlocked, the buildings the castle's level allows beyond those the player has.
@@ -740,6 +749,7 @@ public partial class GameServer
 		{
 			var t = b.queue[i];
 			p.units[t.tid] = p.units.GetValueOrDefault(t.tid) + fit[i];
+			AddAchieve(p, "ut", fit[i]);
 			if ((t.count -= fit[i]) <= 0) b.queue.RemoveAt(i);
 		}
 		if (b.queue.Count == 0) p.ends.Remove(b.bid);
@@ -779,7 +789,7 @@ public partial class GameServer
 
 		var r = Reply<MapCastles>(p);
 		r.quad = new QuadInfo { x = x, y = y, radius = 1, qx = x, qy = y, qdx = 1, qdy = 1, depth = 0, zoom = zoom };
-		r.castles = Players.Values.Where(o => o != p && Placed(o)).Select(o => new MapCastle {
+		r.castles = Players.Values.Where(Placed).Select(o => new MapCastle {
 			pcode = o.pcode, alias = o.alias, facebook = o.facebook, level = o.level, tid = CastleOf(o).btid,
 			x = o.x, y = o.y, zoom = zoom }).ToList();
 		r.props = p.props.Select(o => new MapProp { idx = o.idx, tid = o.tid, x = o.x, y = o.y, cnt = o.cnt }).ToList();
@@ -804,7 +814,7 @@ public partial class GameServer
 	{
 		return Players.Values.Where(o => o != p && o.facebook.Length > 0 && p.friends.Contains(o.facebook)).Select(o => new FriendBean {
 			pcode = o.pcode, alias = o.alias, facebook = o.facebook, level = o.level, rank = o.rank, x = o.x, y = o.y,
-			send = p.sent.GetValueOrDefault(o.pcode), castle = CastleOf(o).btid,
+			send = p.sent.GetValueOrDefault(o.pcode), reset = (float)(DAY - Now % DAY), lastlogin = (float)(Now - o.login), castle = CastleOf(o).btid,
 			troops = CastleOf(o).allies.Split(':', StringSplitOptions.RemoveEmptyEntries).Length }).ToList();
 	}
 
@@ -1042,6 +1052,8 @@ public partial class GameServer
 		atk.rank = Math.Max(0, atk.rank + (b.stars > 0 ? pts : -pts));
 		d.rank = Math.Max(0, d.rank + (b.stars > 0 ? -pts : pts));
 		AddAchieve(b.stars > 0 ? atk : d, b.stars > 0 ? "plwin" : "pldwin", 1);
+		foreach (var o in new[] { atk, d })
+			o.achieves["bestrank"].acc = Math.Max(o.achieves["bestrank"].acc, o.rank);
 		d.raid_end = 0;
 		d.defense_time = b.start;
 	}

@@ -30,7 +30,9 @@ public partial class GameServer
 		public Dictionary<string, Achieve> achieves = new Dictionary<string, Achieve>();
 		public Dictionary<int, double> shop_ends = new Dictionary<int, double>();	// shop tid -> end of its reuse time
 		public List<string> friends = new List<string>();		// facebook ids
-		public Dictionary<string, int> sent = new Dictionary<string, int>();	// friend pcode -> troops sent
+		public Dictionary<string, int> sent = new Dictionary<string, int>();	// friend pcode -> troops sent on sent_day
+		public int sent_day;
+		public double login;		// server time of its last login
 		public List<MapProp> props = new List<MapProp>();
 		public Battle battle;		// the attack this player has under way
 		public int next_bid = 1;

@@ -83,7 +83,7 @@ namespace UnityEngine
 			return t;
 		}
 
-		/// A prefab placeholder: lines "component <type>", "array <field> <length>", "child <path>" and "clip <name> <length> <function[:param]@time>...".
+		/// A prefab placeholder: lines "component <type>", "array <field> <length>", "child <path> [inactive]" and "clip <name> <length> <function[:param]@time>...".
 		static GameObject Prefab(string name, string file)
 		{
 			Engine.assetBuild++;
@@ -131,7 +131,8 @@ namespace UnityEngine
 					}
 					else if (w[0] == "child" && w.Length >= 2)
 					{
-						// "child <a/b/c>": child objects along that path (e.g. a tower's objHead/objFire).
+						// "child <a/b/c> [inactive]": child objects along that path (e.g. a tower's objHead/objFire),
+						// the last one starting inactive if so marked (e.g. a tutorial's later pages).
 						Transform parent = go.transform;
 						foreach (string part in w[1].Split('/'))
 						{
@@ -140,6 +141,7 @@ namespace UnityEngine
 							if (next == null) { next = new GameObject(part).transform; next.SetParent(parent, false); }
 							parent = next;
 						}
+						if (w.Length >= 3 && w[2] == "inactive") parent.gameObject.SetActive(false);
 					}
 					else Debug.LogError(file + ":" + n + ": unknown line " + line);
 				}
@@ -256,11 +258,14 @@ namespace UnityEngine
 		public Color color { get { return _color; } set { _color = value; } }
 	}
 
+	/// Nothing is simulated: a system plays from its activation (its object woken or activated)
+	/// for Unity's default duration, 5 s of game time, and is alive while it plays.
 	public class ParticleSystem : Component
 	{
-		/// Nothing is simulated, so no particle is ever alive.
-		public bool IsAlive() { return false; }
-		public bool IsAlive(bool withChildren) { return false; }
+		[NonSerialized] internal float _end;
+		internal void Activate() { _end = Time.time + 5f; }
+		public bool IsAlive() { return Time.time < _end; }
+		public bool IsAlive(bool withChildren) { return Time.time < _end; }
 	}
 
 	public class Light : Behaviour

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using UnityEngine.UI;
 
@@ -91,14 +92,21 @@ namespace UnityEngine
 		}
 
 		/// Every Text on an active object, in hierarchy order.
-		public static IEnumerable<Text> ActiveTexts()
+		public static IEnumerable<Text> ActiveTexts() { return ShownTexts().Select(s => s.component).OfType<Text>(); }
+
+		/// What the screen shows as text: every Text, TextMesh and InputField on an active object (a
+		/// Text or InputField while enabled) with its text, in hierarchy order.
+		public static List<(Component component, string text)> ShownTexts()
 		{
-			var list = new List<Text>();
+			var list = new List<(Component, string)>();
 			foreach (GameObject root in Engine.Roots())
 				foreach (GameObject go in Engine.Subtree(root))
 					if (go.activeInHierarchy)
 						foreach (Component c in go._components)
-							if (c is Text t && !t._destroyed && t._enabled) list.Add(t);
+						{
+							string text = c is Text t ? t.text : c is TextMesh m ? m.text : c is InputField f ? f.text : null;
+							if (text != null && !c._destroyed && !(c is Behaviour b && !b._enabled)) list.Add((c, text));
+						}
 			return list;
 		}
 

@@ -207,6 +207,7 @@ namespace UnityEngine
 				if (go._destroyed || go._asset || !go.activeInHierarchy) continue;
 				foreach (Component c in go._components.ToArray())
 					if (c is MonoBehaviour mb && !mb._destroyed && ReferenceEquals(mb._gameObject, go)) WakeComponent(mb);
+					else if (c is ParticleSystem ps) ps.Activate();
 			}
 		}
 
@@ -666,15 +667,13 @@ namespace UnityEngine
 			return dst;
 		}
 
-		static bool IsEngineType(Type t) { return t.Assembly == typeof(Object).Assembly; }
-
 		static void CopyComponent(Component src, Component dst, Dictionary<Object, Object> map)
 		{
 			if (src is Behaviour sb) ((Behaviour)dst)._enabled = sb._enabled;
 			for (Type t = src.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
 				foreach (FieldInfo f in t.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
 				{
-					if (IsEngineType(t))
+					if (Serialization.IsEngineType(t))
 					{
 						if (f.IsNotSerialized || typeof(IEngineEvent).IsAssignableFrom(f.FieldType)) continue;
 						object v = f.GetValue(src);

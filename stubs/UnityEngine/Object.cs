@@ -67,7 +67,6 @@ namespace UnityEngine
 		[NonSerialized] internal bool _asset;
 		[NonSerialized] internal bool _dontDestroy;
 
-		internal GameObject() : this("New Game Object") { }
 		public GameObject(string name)
 		{
 			_name = name ?? string.Empty;
@@ -149,11 +148,6 @@ namespace UnityEngine
 
 		/// An active object by name or hierarchy path ("a/b/c").
 		public static GameObject Find(string name) { return Engine.Find(name); }
-
-		internal void SendMessage(string methodName, object value, bool hasValue, SendMessageOptions options)
-		{
-			Engine.SendMessage(this, methodName, value, hasValue, options);
-		}
 	}
 
 	public class Component : Object
@@ -167,7 +161,6 @@ namespace UnityEngine
 		public T[] GetComponentsInChildren<T>() { return _gameObject.GetComponentsInChildren<T>(false); }
 
 		public void SendMessage(string methodName) { Engine.SendMessage(_gameObject, methodName, null, false, SendMessageOptions.RequireReceiver); }
-		internal void SendMessage(string methodName, object value) { Engine.SendMessage(_gameObject, methodName, value, true, SendMessageOptions.RequireReceiver); }
 		public void SendMessage(string methodName, SendMessageOptions options) { Engine.SendMessage(_gameObject, methodName, null, false, options); }
 		public void SendMessage(string methodName, object value, SendMessageOptions options) { Engine.SendMessage(_gameObject, methodName, value, true, options); }
 		public void SendMessageUpwards(string methodName, object value, SendMessageOptions options) { Engine.SendMessageUpwards(_gameObject, methodName, value, true, options); }

@@ -32,8 +32,8 @@ namespace UnityEngine
 		public static bool CanStreamedLevelBeLoaded(string levelName) { return Engine.scenes.ContainsKey(levelName); }
 		public static float GetStreamProgressForLevel(string levelName) { return Engine.scenes.ContainsKey(levelName) ? 1f : 0f; }
 
-		/// Only recorded (Host.OpenedUrls).
-		public static void OpenURL(string url) { Host._openedUrls.Add(url); }
+		/// Nothing opens: recorded (Host.OpenedUrls) and logged, the link the phone would open.
+		public static void OpenURL(string url) { Host._openedUrls.Add(url); Debug.Log("Application.OpenURL: " + url); }
 
 		/// OnApplicationQuit at the end of the frame; then Host.HasQuit and no more frames run.
 		public static void Quit()

@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using Facebook.Unity;
 using game;
 using UnityEngine;
 using Xunit;
@@ -36,7 +34,7 @@ namespace Game.Tests
 			Assert.Equal(1, ServerQueue().Sum(t => t.count));
 			Type("wait 2");
 			Assert.Equal(4, ServerQueue().Sum(t => t.count));
-			lock (Server) Assert.Equal(920, Me().food);
+			lock (Server) Assert.Equal(920, Me.food);
 			Assert.Equal("16s", TextOf("Academy Lv.1/_txt_progress"));	// 5 s each, 3 s gone
 		}
 
@@ -72,7 +70,7 @@ namespace Game.Tests
 			Type("tap _pop_training MoveOut", "tap btn_troops OnPointerClick", "wait 1");
 			Assert.Equal("4", TextOf("_grp_troops/_obj_troop(Clone)/_txt_count"));
 			Assert.Equal("4 / 20", TextOf("uiMain/_txt_troop_load"));
-			lock (Server) Assert.Equal(4, Me().units[10100]);
+			lock (Server) Assert.Equal(4, Me.units[10100]);
 			Assert.Empty(ServerQueue());
 		}
 
@@ -82,13 +80,13 @@ namespace Game.Tests
 			OpenTraining();
 			Hold(UNIT, 1.1f);
 			// The batch's reply brings the server's gems: none.
-			lock (Server) Me().cash = 0;
+			lock (Server) Me.cash = 0;
 			Type("tap _pop_training MoveOut", "wait 2");
 			Assert.Equal("4", TextOf("Academy Lv.1/_tr_train/_obj_train(Clone)/_txt_count"));
 			Assert.Equal("0", TextOf("uiMain/_txt_cash"));
 			Type("tap \"Academy Lv.1\" OnClickEndNow", "wait 1");
 			Assert.Equal("Confirm", TextOf("_pop_okcancel/_txt_title"));
-			lock (Server) Me().cash = 10;		// bought meanwhile; the shop's reply brings it
+			lock (Server) Me.cash = 10;		// bought meanwhile; the shop's reply brings it
 			Type("tap _pop_okcancel OnOK", "wait 1");
 			Assert.NotNull(Host.Find("uiMain/_grp_shop"));
 			Assert.Equal("10", TextOf("uiMain/_txt_cash"));
@@ -99,7 +97,7 @@ namespace Game.Tests
 			Assert.Equal("End Now", TextOf("_pop_okcancel/_txt_title"));
 			Type("tap _pop_okcancel OnOK", "wait 1");
 			Assert.Equal("Empty", TextOf("Academy Lv.1/_txt_progress"));
-			lock (Server) Assert.Equal(4, Me().units[10100]);
+			lock (Server) Assert.Equal(4, Me.units[10100]);
 		}
 
 		[Fact]
@@ -135,39 +133,32 @@ namespace Game.Tests
 		public void SendingTroopsToAFriendRaisesTheirCountAndLowersMine()
 		{
 			var friend = FriendWithFacebook("100000000000092");
-			try
+			StartAs("100000000000091");
+			string me = DataHelper.playerCode;
+			lock (Server) Me.friends.Add("100000000000092");	// what the graph would list
+			TrainFour();
+
+			Type("tap btn_profile OnPointerClick", "wait 1", "tap popProfile/_tab_contenst2 OnPointerClick", "wait 2");
+			const string ROW = "popProfile/_grp_contents/_obj_contents2(Clone)";
+			Assert.StartsWith(Alias(friend) + "\nLv.1\nCastle Lv. 1", TextOf(ROW + "/_txt_desc1"));
+			Assert.Equal("(0/5)\nSend Troops", TextOf(ROW + "/_txt_send"));
+
+			Type("tap " + ROW + " OnClickSend", "wait 1");
+			Assert.Equal(Alias(friend), TextOf("_pop_send_troops/_txt_title"));
+			Assert.Equal("4", TextOf("_pop_send_troops/_tr_units/_obj_unit(Clone)/_txt_count"));
+			Type("tap _pop_send_troops/_tr_units/_obj_unit(Clone) OnClickInfo", "wait 1");
+			Assert.Equal("Warrior Lv.1", TextOf("_pop_troops_info/_txt_name"));
+			Type("tap _pop_troops_info MoveOut", "wait 1");
+
+			Type("tap _pop_send_troops/_tr_units/_obj_unit(Clone) OnClickUnit", "wait 1");
+			Assert.Equal("3", TextOf("_pop_send_troops/_tr_units/_obj_unit(Clone)/_txt_count"));
+			Assert.Equal("(1/5)\nSend Troops", TextOf(ROW + "/_txt_send"));
+			Assert.Equal("3 / 20", TextOf("uiMain/_txt_troop_load"));
+			lock (Server)
 			{
-				StartAs("100000000000091");
-				string me = DataHelper.playerCode;
-				lock (Server) Me().friends.Add("100000000000092");	// what the graph would list
-				TrainFour();
-
-					Type("tap btn_profile OnPointerClick", "wait 1", "tap popProfile/_tab_contenst2 OnPointerClick", "wait 2");
-				const string ROW = "popProfile/_grp_contents/_obj_contents2(Clone)";
-				Assert.StartsWith(Alias(friend) + "\nLv.1\nCastle Lv. 1", TextOf(ROW + "/_txt_desc1"));
-				Assert.Equal("(0/5)\nSend Troops", TextOf(ROW + "/_txt_send"));
-
-				Type("tap " + ROW + " OnClickSend", "wait 1");
-				Assert.Equal(Alias(friend), TextOf("_pop_send_troops/_txt_title"));
-				Assert.Equal("4", TextOf("_pop_send_troops/_tr_units/_obj_unit(Clone)/_txt_count"));
-				Type("tap _pop_send_troops/_tr_units/_obj_unit(Clone) OnClickInfo", "wait 1");
-				Assert.Equal("Warrior Lv.1", TextOf("_pop_troops_info/_txt_name"));
-				Type("tap _pop_troops_info MoveOut", "wait 1");
-
-				Type("tap _pop_send_troops/_tr_units/_obj_unit(Clone) OnClickUnit", "wait 1");
-				Assert.Equal("3", TextOf("_pop_send_troops/_tr_units/_obj_unit(Clone)/_txt_count"));
-				Assert.Equal("(1/5)\nSend Troops", TextOf(ROW + "/_txt_send"));
-				Assert.Equal("3 / 20", TextOf("uiMain/_txt_troop_load"));
-				lock (Server)
-				{
-					Assert.Equal(3, Server.Players[me].units[10100]);
-					Assert.Equal("10100", Castle(Server.Players[friend]).allies);
-					Assert.Equal(1, Server.Players[me].sent[friend]);
-				}
-			}
-			finally
-			{
-				SignOutOfFacebook();
+				Assert.Equal(3, Server.Players[me].units[10100]);
+				Assert.Equal("10100", Castle(Server.Players[friend]).allies);
+				Assert.Equal(1, Server.Players[me].sent[friend]);
 			}
 		}
 
@@ -175,40 +166,35 @@ namespace Game.Tests
 		public void AFriendAtItsSendOrTroopLimitIsRefusedWithAWarning()
 		{
 			var friend = FriendWithFacebook("100000000000094");
-			try
+			StartAs("100000000000093");
+			lock (Server)
 			{
-				StartAs("100000000000093");
-				lock (Server)
-				{
-					Me().friends.Add("100000000000094");
-					Me().sent[friend] = 5;			// FRIEND_SEND_MAX
-				}
-				TrainFour();
-				const string ROW = "popProfile/_grp_contents/_obj_contents2(Clone)";
-				const string UNIT_ROW = "_pop_send_troops/_tr_units/_obj_unit(Clone)";
-				Type("tap btn_profile OnPointerClick", "wait 1", "tap popProfile/_tab_contenst2 OnPointerClick", "wait 2");
-				Assert.Contains("\nSend Reset : ", TextOf(ROW + "/_txt_desc2"));
-				Type("tap " + ROW + " OnClickSend", "wait 1", "tap " + UNIT_ROW + " OnClickUnit", "wait 1");
-				Assert.Equal("No more sends left for today.", TextOf("_ui_warning/_txt_message"));
-				Assert.Equal("4", TextOf(UNIT_ROW + "/_txt_count"));
+				Me.friends.Add("100000000000094");
+				Me.sent[friend] = 5;			// FRIEND_SEND_MAX
+			}
+			TrainFour();
+			const string ROW = "popProfile/_grp_contents/_obj_contents2(Clone)";
+			const string UNIT_ROW = "_pop_send_troops/_tr_units/_obj_unit(Clone)";
+			Type("tap btn_profile OnPointerClick", "wait 1", "tap popProfile/_tab_contenst2 OnPointerClick", "wait 2");
+			// The send count resets when the server's day turns; the friend logged in 38 s ago.
+			Assert.StartsWith("0m\nSend Reset : ", TextOf(ROW + "/_txt_desc2"));
+			Assert.EndsWith("\n38s ago", TextOf(ROW + "/_txt_desc2"));
+			Type("tap " + ROW + " OnClickSend", "wait 1", "tap " + UNIT_ROW + " OnClickUnit", "wait 1");
+			Assert.Equal("No more sends left for today.", TextOf("_ui_warning/_txt_message"));
+			Assert.Equal("4", TextOf(UNIT_ROW + "/_txt_count"));
 
-				// Under the send limit, but the friend's castle holds its most allies (5 at castle level 1).
-				lock (Server)
-				{
-					Me().sent[friend] = 0;
-					Castle(Server.Players[friend]).allies = "10100:10100:10100:10100:10100";
-				}
-				Type("tap _pop_send_troops MoveOut", "tap popProfile/_tab_contenst0 OnPointerClick", "wait 2",
-					"tap popProfile/_tab_contenst2 OnPointerClick", "wait 2");
-				Assert.Equal("(5/5)\nSend Troops", TextOf(ROW + "/_txt_send"));
-				Type("tap " + ROW + " OnClickSend", "wait 1", "tap " + UNIT_ROW + " OnClickUnit", "wait 1");
-				Assert.Contains("Your friend's camp is full.", TextOf("_ui_warning/_txt_message"));
-				lock (Server) Assert.Equal(4, Me().units[10100]);
-			}
-			finally
+			// Under the send limit, but the friend's castle holds its most allies (5 at castle level 1).
+			lock (Server)
 			{
-				SignOutOfFacebook();
+				Me.sent[friend] = 0;
+				Castle(Server.Players[friend]).allies = "10100:10100:10100:10100:10100";
 			}
+			Type("tap _pop_send_troops MoveOut", "tap popProfile/_tab_contenst0 OnPointerClick", "wait 2",
+				"tap popProfile/_tab_contenst2 OnPointerClick", "wait 2");
+			Assert.Equal("(5/5)\nSend Troops", TextOf(ROW + "/_txt_send"));
+			Type("tap " + ROW + " OnClickSend", "wait 1", "tap " + UNIT_ROW + " OnClickUnit", "wait 1");
+			Assert.Contains("Your friend's camp is full.", TextOf("_ui_warning/_txt_message"));
+			lock (Server) Assert.Equal(4, Me.units[10100]);
 		}
 
 		[Fact]
@@ -216,7 +202,7 @@ namespace Game.Tests
 		{
 			OpenTraining();
 			// The reply to the first press brings the server's food: 45 - 20 = 25, enough for one more.
-			lock (Server) Me().food = 45;
+			lock (Server) Me.food = 45;
 			Type("tap " + UNIT + " OnPointerDown", "tap " + UNIT + " OnPointerUp", "wait 1");
 			Assert.Equal("25 / 5,000", TextOf("uiMain/_txt_food"));
 			Type("tap " + UNIT + " OnPointerDown", "tap " + UNIT + " OnPointerUp", "wait 1");
@@ -241,7 +227,7 @@ namespace Game.Tests
 
 			// An academy of level 2 (the reply to the first press brings it) teaches Archers too;
 			// alternating makes a new entry each press, up to five.
-			lock (Server) Me().buildings.First(b => b.btype == (int)BuildType.Academy).btid = 802;
+			lock (Server) Me.buildings.First(b => b.btype == (int)BuildType.Academy).btid = 802;
 			foreach (var row in new[] { UNIT, UNIT + "#2", UNIT, UNIT + "#2", UNIT, UNIT + "#2" })
 				Type("tap " + row + " OnPointerDown", "tap " + row + " OnPointerUp");
 			Assert.EndsWith("The training queue is full.", TextOf("_ui_warning/_txt_message"));
@@ -258,7 +244,7 @@ namespace Game.Tests
 			Type("wait 2");
 			// One finished in the 6 s held; the rest wait, more than the camp's 20 in all.
 			int total;
-			lock (Server) total = Me().units[10100] + ServerQueue().Single().count;
+			lock (Server) total = Me.units[10100] + ServerQueue().Single().count;
 			Assert.True(total > 20);
 			Assert.Equal("1 ( +" + (total - 1) + " ) / 20", TextOf("_pop_training/_txt_capacity"));
 			// The 19 that fit: about 19 x 5 s, 2 gems.
@@ -272,41 +258,21 @@ namespace Game.Tests
 			Type("tap _pop_training MoveOut", "wait 10");
 			Assert.Equal("Full", TextOf("Academy Lv.1/_txt_progress"));
 			Assert.Equal((total - 20).ToString(), TextOf("Academy Lv.1/_tr_train/_obj_train(Clone)/_txt_count"));
-			lock (Server) Assert.Equal(20, Me().units[10100]);
+			lock (Server) Assert.Equal(20, Me.units[10100]);
 			Assert.Equal(total - 20, ServerQueue().Single().count);
 		}
 
 		//===================================================
-		static GameServer.PlayerState Me()
-		{
-			return Server.Players[DataHelper.playerCode];
-		}
-
 		static System.Collections.Generic.List<TrainingEntry> ServerQueue()
 		{
-			lock (Server) return Me().buildings.First(b => b.btype == (int)BuildType.Academy).queue.ToList();
-		}
-
-		static BuildingBean Castle(GameServer.PlayerState p)
-		{
-			return p.buildings.First(b => b.btype == (int)BuildType.Castle);
-		}
-
-		static string Alias(string pcode)
-		{
-			lock (Server) return Server.Players[pcode].alias;
+			lock (Server) return Me.buildings.First(b => b.btype == (int)BuildType.Academy).queue.ToList();
 		}
 
 		static void OpenTraining()
 		{
 			EnterMain();
 			// The mines and orchards yield nothing meanwhile, so the food shown is the food paid.
-			lock (Server)
-			{
-				foreach (var b in Me().buildings.Where(b => b.btype == (int)BuildType.GoldMine || b.btype == (int)BuildType.FoodOrchard))
-					Me().ends[b.bid] = double.MaxValue;
-				Me().food = 1000;
-			}
+			StopProduction(Me);
 			Type("tap btn_buildings OnPointerClick", "wait 1", "tap \"Academy Lv.1\" OnClickTrain", "wait 1");
 			Assert.NotNull(Host.Find("uiMain/_pop_training"));
 		}
@@ -328,7 +294,7 @@ namespace Game.Tests
 			Hold(UNIT, 1.1f);
 			Type("tap _pop_training OnClickEndNow", "wait 1", "tap _pop_okcancel OnOK", "wait 1",
 				"tap _pop_training MoveOut", "tap _grp_buildings MoveOut", "wait 1");
-			lock (Server) Assert.Equal(4, Me().units[10100]);
+			lock (Server) Assert.Equal(4, Me.units[10100]);
 		}
 
 		/// <summary>
@@ -342,30 +308,17 @@ namespace Game.Tests
 
 		/// <summary>
 		/// A fresh phone (engine and data folder) whose Facebook user is that id: a new guest in
-		/// Main who links Facebook from the profile.
+		/// Main with its castle placed, who links Facebook from the profile.
 		/// </summary>
 		static void StartAs(string facebook_id)
 		{
 			SignOutOfFacebook();
 			Environment.SetEnvironmentVariable("FB_USER_ID", facebook_id);
-			_phones.Add(Directory.CreateTempSubdirectory("army-phone-").FullName);
-			Host.Reset(_phones[_phones.Count - 1]);
-			example.Scenes.Register();
+			NewPhone();
 			EnterMain();
-			Type("tap btn_profile OnPointerClick", "wait 1", "tap popProfile OnClickInviteMore", "wait 1",
+			Type("tap _grp_set_castle OnClickCheck", "tap _pop_okcancel OnOK", "wait 2", "tap btn_profile OnPointerClick", "wait 1", "tap popProfile OnClickInviteMore", "wait 1",
 				"tap _pop_okcancel OnOK", "wait 1", "tap popProfile MoveOut", "wait 1");
-			lock (Server) Assert.Equal(facebook_id, Me().facebook);
-		}
-
-		static readonly System.Collections.Generic.List<string> _phones = new System.Collections.Generic.List<string>();
-
-		static void SignOutOfFacebook()
-		{
-			foreach (var dir in _phones)
-				Directory.Delete(dir, true);
-			_phones.Clear();
-			Environment.SetEnvironmentVariable("FB_USER_ID", null);
-			typeof(AccessToken).GetProperty("CurrentAccessToken").SetValue(null, null);
+			lock (Server) Assert.Equal(facebook_id, Me.facebook);
 		}
 	}
 }

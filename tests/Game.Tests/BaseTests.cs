@@ -15,8 +15,6 @@ namespace Game.Tests
 	{
 		const string BALISTA = "_grp_buildings/Balista Tower Lv.1";
 
-		static GameServer.PlayerState Me { get { return Server.Players[DataHelper.playerCode]; } }
-
 		static BuildingBean Mine(BuildType type)
 		{
 			return Me.buildings.First(b => b.btype == (int)type);
@@ -30,8 +28,7 @@ namespace Game.Tests
 		{
 			EnterMain();
 			// The mines make nothing during a test, so the goods change only by the jobs.
-			foreach (var mine in Me.buildings.Where(b => b.btype == (int)BuildType.GoldMine || b.btype == (int)BuildType.FoodOrchard))
-				Me.ends[mine.bid] = Server.Now + 3600;
+			StopProduction(Me);
 			if (setup != null)
 				setup(Me);
 			Type("tap _grp_set_castle OnClickCheck", "tap _pop_okcancel OnOK", "wait 1", "tap btn_buildings OnPointerClick", "wait 1");
@@ -49,11 +46,6 @@ namespace Game.Tests
 		static bool Shown(string path)
 		{
 			return Host.Find(path) != null;
-		}
-
-		static void NoErrors()
-		{
-			Assert.DoesNotContain(Host.TakeLog(), line => line.StartsWith("Exception") || line.StartsWith("Error"));
 		}
 
 		// ---------------------------------------------------------------- the jobs
@@ -182,6 +174,22 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void UpgradedMineGivesItsFirstBatchOnThePhoneAndTheServerAlike()
+		{
+			EnterBase(me => Mine(BuildType.Castle).btid = 102);
+			NetHelper.instance.RequestPing();
+			Type("wait 1", "tap \"_grp_buildings/Gold Mine Lv.1\" OnClickUpgrade", "wait 1", "tap _pop_building OnClickUpgrade", "wait 1");
+			Assert.Equal("700 / 5,000", TextOf("uiMain/_txt_gold"));
+
+			// Done after 20 s: the first batch of 20 comes at once, and the completion's ping keeps it.
+			Type("wait 21");
+			Assert.Equal((int)BuildState.Normal, Mine(BuildType.GoldMine).bstate);
+			Assert.Equal(720, Me.gold);
+			Assert.Equal("720 / 5,000", TextOf("uiMain/_txt_gold"));
+			NoErrors();
+		}
+
+		[Fact]
 		public void ConstructionIsCancelledWithItsRefund()
 		{
 			EnterBase();
@@ -210,7 +218,7 @@ namespace Game.Tests
 			EnterBase();
 			Type("tap \"" + BALISTA + "\" OnClickBuild", "wait 1", "tap _pop_building OnClickUpgrade", "wait 1");
 			Type("tap \"" + BALISTA + "\" OnClickCancel", "wait 1");
-			Assert.Equal("1", TextOf("_pop_building/_txt_now_price"));
+			Assert.Equal("1", TextOf("_pop_building/_btn_now/_txt_now_price"));
 			Type("tap _pop_building OnClickEndNow");
 			Assert.Equal("End Now", TextOf("_pop_okcancel/_txt_title"));
 			Assert.Equal("1", TextOf("_pop_okcancel/_grp_goods0/_group/_txt_value"));

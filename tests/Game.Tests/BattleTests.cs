@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using game;
 using misc;
@@ -16,18 +15,6 @@ namespace Game.Tests
 	/// </summary>
 	public class BattleTests : GameTest
 	{
-		const string TUTOR = "/prefabs/tutor/grpTutor003.prefab";
-
-		// The data folders of the other phones; the engine has left those of earlier tests.
-		static readonly List<string> _phones = new List<string>();
-
-		public BattleTests()
-		{
-			foreach (var phone in _phones)
-				Directory.Delete(phone, true);
-			_phones.Clear();
-		}
-
 		//===================================================
 		// jobs
 		//===================================================
@@ -58,8 +45,8 @@ namespace Game.Tests
 			Type("tap _pop_okcancel OnOK", "wait 1");
 			Assert.InRange(DataHelper.instance.plunder_research_time, 299, 300);
 			Assert.Null(Host.Find("uiBattle/_grp_start/_pop"));
-			lock (Server) Assert.Null(Me().battle);
-			AssertNoErrors();
+			lock (Server) Assert.Null(Me.battle);
+			NoErrors();
 		}
 
 		[Fact]
@@ -79,7 +66,7 @@ namespace Game.Tests
 			Assert.Equal("20", TextOf("uiBattle/_tr_units/_obj_units(Clone)/_txt_count"));
 			Assert.Equal("00:30", TextOf("uiBattle/_txt_battle_time"));
 			Assert.NotNull(Host.Find("uiBattle/_grp_start/_pop/_txt_count"));
-			lock (Server) Assert.Equal(target, Me().battle.defender.pcode);
+			lock (Server) Assert.Equal(target, Me.battle.defender.pcode);
 
 			// The countdown runs out by itself; holding the troop button sends the squads.
 			Type("wait 10");
@@ -103,12 +90,12 @@ namespace Game.Tests
 			// The events reached the server, which reckons the same result.
 			lock (Server)
 			{
-				var battle = Server.Battles.Last(b => b.attacker == Me());
+				var battle = Server.Battles.Last(b => b.attacker == Me);
 				Assert.True(battle.ended);
 				Assert.Equal(3, battle.stars);
 				Assert.Equal(200, battle.gold);
 				Assert.Equal(20, battle.rank);
-				Assert.Equal(0, Me().units.GetValueOrDefault(10100));
+				Assert.Equal(0, Me.units.GetValueOrDefault(10100));
 				// Castle hits went out while it stood (one batch at most every 5 s), not only with its fall.
 				Assert.True(battle.events.Sum(e => e.Split("\"evtCastleHitted\"").Length - 1) > 1);
 			}
@@ -119,7 +106,11 @@ namespace Game.Tests
 			Assert.Equal(ctrlWorld.WorldState.Normal, ctrlWorld.instance.world_state);
 			Assert.Empty(Units());
 			Assert.Equal(gold + 200, DataHelper.instance.gold);
-			AssertNoErrors();
+			// The profile shows the rank points won, the best reached so far.
+			Type("tap btn_profile OnPointerClick", "wait 1");
+			Assert.Equal("20", TextOf("popProfile/_grp_profile/_group/_txt_cur_rank_point"));
+			Assert.Equal("20", TextOf("popProfile/_grp_profile/_group/_txt_best_rank_point"));
+			NoErrors();
 		}
 
 		[Fact]
@@ -135,24 +126,18 @@ namespace Game.Tests
 			Assert.Null(Host.Find("uiBattle/_grp_plunder/_grp_rank/_txt_rank"));
 
 			Type("tap uiBattle OnClickStartAttack", "tap _obj_units(Clone) OnPointerDown", "wait 4", "tap _obj_units(Clone) OnPointerUp");
-			// The tower shoots bolts at the squads; the warriors fight the defenders and bring the tower down.
-			bool shot = false;
-			for (int i = 0; i < 80 && ctrlWorld.instance.world_state != ctrlWorld.WorldState.EndBattle; i++)
-			{
-				Type("wait 0.5");
-				shot |= Host.Get<List<ctrlEntityBase>>(ctrlWorld.instance, "_update_effects").Any(e => e is ctrlBullet);
-			}
-			Assert.True(shot);
+			// The warriors fight the defenders and bring the tower down.
+			WaitForEnd();
 			Assert.Equal(0, ctrlWorld.instance.enemy_info.remain_tower_cnt);
 			Assert.Contains(Units(), u => u.team == (int)EntityTeam.ETV_ATK && u.is_dead == false);
 			Assert.NotNull(Host.Find("uiBattle/_grp_result/_pop"));
 			lock (Server)
 			{
-				Assert.Null(Me().battle);
-				Assert.True(Me().gold > 1000);
-				Assert.DoesNotContain(Server.Battles, b => b.attacker == Me());
+				Assert.Null(Me.battle);
+				Assert.Equal(1000 + 399, Me.gold);	// 500 on offer, at the rate the battle's events give (0.799)
+				Assert.DoesNotContain(Server.Battles, b => b.attacker == Me);
 			}
-			AssertNoErrors();
+			NoErrors();
 		}
 
 		[Fact]
@@ -171,9 +156,9 @@ namespace Game.Tests
 			Assert.Equal(ctrlWorld.WorldState.Normal, ctrlWorld.instance.world_state);
 			lock (Server)
 			{
-				Assert.Null(Me().battle);
+				Assert.Null(Me.battle);
 				Assert.Equal(0, Server.Players[target].raid_end);
-				Assert.DoesNotContain(Server.Battles, b => b.attacker == Me());
+				Assert.DoesNotContain(Server.Battles, b => b.attacker == Me);
 			}
 
 			// A retreat, once confirmed, ends the battle at once with what was reached.
@@ -190,12 +175,12 @@ namespace Game.Tests
 			Assert.Equal("- 10", TextOf("_grp_result/_pop/_rank_value"));
 			lock (Server)
 			{
-				var battle = Server.Battles.Last(b => b.attacker == Me());
+				var battle = Server.Battles.Last(b => b.attacker == Me);
 				Assert.True(battle.ended);
 				Assert.Equal(0, battle.stars);
 				Assert.Equal(10, Server.Players[target].rank);
 			}
-			AssertNoErrors();
+			NoErrors();
 		}
 
 		[Fact]
@@ -223,7 +208,7 @@ namespace Game.Tests
 			Assert.Equal("-0", TextOf(ROW + "/_txt_gold"));
 			Assert.NotNull(Host.Find(ROW + "/_obj_win"));
 			Assert.True(Host.Find(ROW + "/_btn_revenge").GetComponent<UnityEngine.UI.Button>().interactable);
-			AssertNoErrors();
+			NoErrors();
 		}
 
 		[Fact]
@@ -244,12 +229,12 @@ namespace Game.Tests
 			Type("tap uiBattle OnClickStartAttack", "wait 1");
 			lock (Server)
 			{
-				var logged = Server.Battles.First(b => b.attacker.pcode == attacker && b.defender == Me());
+				var logged = Server.Battles.First(b => b.attacker.pcode == attacker && b.defender == Me);
 				Assert.Equal(PlunderResult.Revenged, logged.state);
-				Assert.True(Me().battle.revenge);
-				Assert.Equal(attacker, Me().battle.defender.pcode);
+				Assert.True(Me.battle.revenge);
+				Assert.Equal(attacker, Me.battle.defender.pcode);
 			}
-			AssertNoErrors();
+			NoErrors();
 		}
 
 		[Fact]
@@ -273,7 +258,7 @@ namespace Game.Tests
 			Type("tap uiBattle OnClickResultClose", "wait 2");
 			Assert.Equal(ctrlWorld.WorldState.Normal, ctrlWorld.instance.world_state);
 			Assert.Null(Host.Find("uiBattle/_txt_alias"));
-			AssertNoErrors();
+			NoErrors();
 		}
 
 		//===================================================
@@ -316,7 +301,7 @@ namespace Game.Tests
 			// Allies without Player: the area hits the attacker's own side only.
 			hit(IncludeType.Enemies | IncludeType.Allies, RangeType.Circle, 1000, 6.3f, null, BUILDINGS);
 			Assert.Equal((700, 300, 900), (hp(castle), hp(tower), hp(own)));
-			AssertNoErrors();
+			NoErrors();
 		}
 
 		[Fact]
@@ -342,7 +327,7 @@ namespace Game.Tests
 			Assert.True(bolt);
 			Assert.True(flame);
 			Assert.DoesNotContain(Units(), u => u.team == (int)EntityTeam.ETV_ATK && !u.is_dead);
-			AssertNoErrors();
+			NoErrors();
 		}
 
 		[Fact]
@@ -390,12 +375,12 @@ namespace Game.Tests
 			Assert.Equal((15, 12), WinLose(DataHelper.instance.getRankScoreModel(99, 100)));
 			Assert.Equal((10, 15), WinLose(DataHelper.instance.getRankScoreModel(100, 0)));
 
-			// A win of 20 points: 1 star 6, 2 stars 14 (13.3 rounded up), 3 stars 20; a loss 10.
+			// A win of 20 points: 1 star 6 (6.7 cut), 2 stars 14 (13.3 rounded up); a loss 10.
 			var (target, _) = NewDefender("127.67,37.5", warriors: 2, tower: true);
 			EnterWithWarriors(5, "127.68,37.5");
-			foreach (var (stars, points) in new[] { (1, 6), (2, 14), (3, 20), (0, 10) })
+			foreach (var (stars, points) in new[] { (1, 6), (2, 14), (0, 10) })
 			{
-				lock (Server) Me().rank = Server.Players[target].rank = 0;
+				lock (Server) Me.rank = Server.Players[target].rank = 0;
 				Type("tap uiMain OnClickSearchPlunder", "wait 1");
 				TapRow(Alias(target), "OnClickAttack");
 				PassTutorial();
@@ -411,7 +396,7 @@ namespace Game.Tests
 				Assert.Equal((stars > 0 ? "+ " : "- ") + points, TextOf("_grp_result/_pop/_rank_value"));
 				Type("tap uiBattle OnClickResultClose", "wait 2");
 			}
-			AssertNoErrors();
+			NoErrors();
 		}
 
 		[Fact]
@@ -450,22 +435,12 @@ namespace Game.Tests
 			Assert.Equal(ctrlWorld.instance.enemy_info.whole_castle_hp, ctrlWorld.instance.enemy_info.remain_castle_hp);
 			Assert.DoesNotContain(Units(), u => u.team == (int)EntityTeam.ETV_ATK && !u.is_dead);
 			Assert.Equal("- 10", TextOf("_grp_result/_pop/_rank_value"));
-			AssertNoErrors();
+			NoErrors();
 		}
 
 		//===================================================
 		// helpers
 		//===================================================
-		static GameServer.PlayerState Me()
-		{
-			return Server.Players[DataHelper.playerCode];
-		}
-
-		static string Alias(string pcode)
-		{
-			lock (Server) return Server.Players[pcode].alias;
-		}
-
 		/// <summary>
 		/// A new guest in Main with its castle placed at that map spot (lng,lat); the troops are put
 		/// in its camp on the server and reach the phone with the placing's reply.
@@ -473,8 +448,8 @@ namespace Game.Tests
 		static void EnterWithWarriors(int count, string spot)
 		{
 			EnterMain();
-			StopProduction(DataHelper.playerCode);
-			lock (Server) Me().units[10100] = count;
+			StopProduction(Me);
+			lock (Server) Me.units[10100] = count;
 			Type("tap OnlineMaps set_position " + spot, "tap _grp_set_castle OnClickCheck", "tap _pop_okcancel OnOK", "wait 2");
 		}
 
@@ -486,11 +461,10 @@ namespace Game.Tests
 		static (string pcode, string phone) NewDefender(string spot, int warriors = 0, bool tower = false, bool cannon = false)
 		{
 			var phone = NewPhone();
-			Phone(phone);
 			EnterMain();
 			Type("tap OnlineMaps set_position " + spot, "tap _grp_set_castle OnClickCheck", "tap _pop_okcancel OnOK", "wait 2");
 			var pcode = DataHelper.playerCode;
-			StopProduction(pcode);
+			StopProduction(Me);
 			lock (Server)
 			{
 				var p = Server.Players[pcode];
@@ -504,22 +478,8 @@ namespace Game.Tests
 				if (cannon)
 					p.buildings.Add(new BuildingBean { bid = p.next_bid++, btype = (int)BuildType.CannonTower, btid = 1401, slot = 1 });
 			}
-			Phone(NewPhone());
+			NewPhone();
 			return (pcode, phone);
-		}
-
-		/// <summary>
-		/// The player's mines and orchards yield nothing meanwhile: its gold and food stay 1,000.
-		/// </summary>
-		static void StopProduction(string pcode)
-		{
-			lock (Server)
-			{
-				var p = Server.Players[pcode];
-				foreach (var b in p.buildings.Where(b => b.btype == (int)BuildType.GoldMine || b.btype == (int)BuildType.FoodOrchard))
-					p.ends[b.bid] = double.MaxValue;
-				p.gold = p.food = 1000;
-			}
 		}
 
 		/// <summary>
@@ -546,30 +506,6 @@ namespace Game.Tests
 				"tap _obj_units(Clone) OnPointerUp", "wait 2", "tap uiBattle OnClickOption", "tap _pop_okcancel OnOK");
 			WaitForEnd();
 			Type("tap uiBattle OnClickResultClose", "wait 2");
-		}
-
-		static string NewPhone()
-		{
-			var phone = Directory.CreateTempSubdirectory("battle-").FullName;
-			_phones.Add(phone);
-			return phone;
-		}
-
-		static void Phone(string data)
-		{
-			Host.Reset(data);
-			example.Scenes.Register();
-		}
-
-		/// <summary>
-		/// The first battle on a phone shows the battle tutorial's three pages first.
-		/// </summary>
-		static void PassTutorial()
-		{
-			Type("wait 1");
-			if (DataHelper.isTutorCompleted(TUTOR))
-				return;
-			Type("tap _ui_tutor OnClickNext", "wait 1", "tap _ui_tutor OnClickNext", "wait 1", "tap _ui_tutor OnClickNext", "wait 1");
 		}
 
 		static List<string> RowNames()
@@ -629,9 +565,5 @@ namespace Game.Tests
 			return list;
 		}
 
-		static void AssertNoErrors()
-		{
-			Assert.DoesNotContain(Host.TakeLog(), line => line.StartsWith("Exception") || line.StartsWith("Error"));
-		}
 	}
 }

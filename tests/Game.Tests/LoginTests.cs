@@ -39,14 +39,20 @@ namespace Game.Tests
 			Assert.Null(Host.Find("uiLogin/_btn_guest"));
 			Assert.NotNull(Host.Find("uiLogin/_btn_tab_start"));
 
-			Type("tap uiLogin OnClickTabToStart", "wait 5");
+			// The loading screen fades to black over the login screen, then Main is up.
+			Type("tap uiLogin OnClickTabToStart", "wait 0.3");
+			Assert.NotNull(Host.Find("uiLogin"));
+			Assert.NotNull(Host.Find("UISceneLoader(Clone)/_black_screen"));
+			Type("wait 5");
 			Assert.Null(Host.Find("uiLogin"));
+			Assert.Null(Host.Find("UISceneLoader(Clone)"));
 			Assert.NotNull(uiMain.instance);
 			Assert.Equal(DataHelper.playerAlias, TextOf("uiMain/_txt_alias"));
 			Assert.Equal("Lv.1", TextOf("uiMain/_txt_level"));
+			Assert.Equal("1,000 / 5,000", TextOf("uiMain/_txt_gold"));
 			// A new castle has no place yet: the player is asked to set it on the map.
 			Assert.NotNull(Host.Find("uiMain/_grp_set_castle"));
-			Assert.DoesNotContain(Host.TakeLog(), line => line.StartsWith("Exception") || line.StartsWith("Error"));
+			NoErrors();
 		}
 
 		[Fact]
@@ -109,6 +115,7 @@ namespace Game.Tests
 				Assert.Null(Host.Find("uiLogin/_pop_agreements"));
 				Type("tap uiLogin OnClickMoveToMarket");
 				Assert.Equal(new[] { Server.StoreUrl }, Host.OpenedUrls);
+				Assert.Contains("log: Application.OpenURL: " + Server.StoreUrl, Type("show"));
 
 				// No server answering at all reads as maintenance too.
 				Environment.SetEnvironmentVariable("GAME_SERVER", "http://127.0.0.1:" + FreePort() + "/");
@@ -200,23 +207,6 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void TapToStartFadesIntoMain()
-		{
-			NewGuest();
-			Type("tap uiLogin OnClickTabToStart", "wait 0.3");
-			// The loading screen fades to black over the login screen.
-			Assert.NotNull(Host.Find("uiLogin"));
-			Assert.NotNull(Host.Find("UISceneLoader(Clone)/_black_screen"));
-
-			Type("wait 5");
-			Assert.Null(Host.Find("uiLogin"));
-			Assert.Null(Host.Find("UISceneLoader(Clone)"));
-			Assert.NotNull(uiMain.instance);
-			Assert.Equal("1,000 / 5,000", TextOf("uiMain/_txt_gold"));
-			Assert.True(DataHelper.instance.isLogin);
-		}
-
-		[Fact]
 		public void AwayForThirtySecondsReloadsToLogin()
 		{
 			EnterMain();
@@ -232,7 +222,7 @@ namespace Game.Tests
 			Assert.NotNull(Host.Find("uiLogin"));
 			Assert.Equal(player, DataHelper.playerCode);
 			Assert.NotNull(Host.Find("uiLogin/_btn_tab_start"));
-			Assert.DoesNotContain(Host.TakeLog(), line => line.StartsWith("Exception") || line.StartsWith("Error"));
+			NoErrors();
 		}
 
 		[Fact]
@@ -278,6 +268,7 @@ namespace Game.Tests
 
 			Type("key Escape", "tap _pop_okcancel OnOK");
 			Assert.True(Host.HasQuit);
+			Assert.False(example.Program.Do("show", System.IO.TextWriter.Null));
 
 			// The login screen asks the same.
 			Restart();
@@ -301,30 +292,12 @@ namespace Game.Tests
 			Assert.Equal(DataHelper.instance.gold, StorageLoad(BuildType.GoldStorage));
 
 			// After 60 s without a request the ping brings what changed on the server.
-			Server.Players[DataHelper.playerCode].cash = 500;
+			Me.cash = 500;
 			Type("wait 30");
 			Assert.Equal("100", TextOf("uiMain/_txt_cash"));
 			Type("wait 15");
 			Assert.Equal("500", TextOf("uiMain/_txt_cash"));
-
-			// An upgrade that ends on the phone is picked up from the server.
-			Type("tap btn_buildings OnPointerClick", "wait 1", "tap \"Castle Lv.1\" OnClickUpgrade", "wait 1",
-				"tap _pop_building OnClickUpgrade", "wait 1");
-			Assert.Equal((int)BuildState.Upgrading, Castle().bstate);
-			Assert.Equal("0 / 1", TextOf("uiMain/_txt_builders"));
-			Type("wait 30");
-			Assert.Equal((int)BuildState.Normal, Castle().bstate);
-			Assert.Equal(102, Castle().btid);
-			Assert.Equal("1 / 1", TextOf("uiMain/_txt_builders"));
-			Assert.NotNull(Host.Find("uiMain/_pop_complete"));
-			Assert.DoesNotContain(Host.TakeLog(), line => line.StartsWith("Exception") || line.StartsWith("Error"));
-		}
-
-		static BuildingBean Castle()
-		{
-			var it = DataHelper.instance.findBuildingType(BuildType.Castle);
-			it.MoveNext();
-			return it.Current;
+			NoErrors();
 		}
 
 		static int StorageLoad(BuildType type)

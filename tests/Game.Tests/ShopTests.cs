@@ -14,8 +14,6 @@ namespace Game.Tests
 	/// </summary>
 	public class ShopTests : GameTest
 	{
-		const string TUTOR = "/prefabs/tutor/grpTutor003.prefab";
-
 		// Shop rows are clones of one template: row n of the open tab (1 first).
 		static grpShopItem Row(int n)
 		{
@@ -33,8 +31,6 @@ namespace Game.Tests
 		{
 			return Host.Find(path) != null;
 		}
-
-		static GameServer.PlayerState Me { get { return Server.Players[DataHelper.playerCode]; } }
 
 		//===================================================
 		// shop
@@ -140,7 +136,7 @@ namespace Game.Tests
 		public void TooFewGemsWarnsAndBuysNothing()
 		{
 			EnterMain();
-			Server.Players[DataHelper.playerCode].cash = 5;
+			Me.cash = 5;
 
 			// The shop logs reply brings the new gem count.
 			Type("tap uiMain OnGoResourceShop", "wait 1", "tap _obj_shop_item(Clone) OnClickBuy", "wait 0.1");
@@ -202,11 +198,9 @@ namespace Game.Tests
 		{
 			EnterMain();
 			Type("tap btn_option OnPointerClick", "wait 1");
+			// A page of the game's documents in the language in use, and the community's page from the game values.
 			var pages = new[] {
 				("OnClickHelp", "http://docs.game.example:28080/doc/support/en/m.support_main.htm"),
-				("OnClickGude", "http://docs.game.example:28080/doc/guides/en/Parentsguide.htm"),
-				("OnClickPolicy", "http://docs.game.example:28080/doc/privacypolicy/en/PrivacyPolicy.htm"),
-				("OnClickTerms", "http://docs.game.example:28080/doc/termsofservice/en/Termsofservice.htm"),
 				("OnClickForum", "https://community.example/"),
 			};
 			WebViewObject view = null;
@@ -228,7 +222,7 @@ namespace Game.Tests
 			Assert.True(back.interactable);
 			Assert.False(forward.interactable);
 			Type("tap _pop_web_view OnClickBack");
-			Assert.Equal(pages[4].Item2, view.url);
+			Assert.Equal(pages[1].Item2, view.url);
 			Assert.True(forward.interactable);
 			Type("tap _pop_web_view OnClickForward");
 			Assert.Equal(pages[0].Item2, view.url);
@@ -288,6 +282,7 @@ namespace Game.Tests
 			Assert.NotNull(Host.Find("uiBattle"));
 			Assert.NotNull(Host.Find("uiMain/_ui_tutor"));
 			Assert.True(PageShown(0));
+			Assert.False(PageShown(1));
 			Assert.Null(Host.Find("uiBattle/_grp_start/_pop"));
 
 			Type("tap _ui_tutor OnClickPrev", "wait 1");

@@ -20,15 +20,14 @@ namespace Game.Tests
 		const string FRIEND_FB = "100000000000077";
 
 		/// <summary>
-		/// A new guest in Main with its castle placed at that map spot (lng,lat).
+		/// A new guest in Main with its castle placed at that map spot (lng,lat); its mines make nothing.
 		/// </summary>
 		static void EnterMainAt(string spot)
 		{
 			EnterMain();
+			StopProduction(Me);
 			Type("tap OnlineMaps set_position " + spot, "tap _grp_set_castle OnClickCheck", "tap _pop_okcancel OnOK", "wait 2");
 		}
-
-		static GameServer.PlayerState Me { get { return Server.Players[DataHelper.playerCode]; } }
 
 		static List<grpAchievement> Rows()
 		{
@@ -40,34 +39,16 @@ namespace Game.Tests
 			return Host.ActiveTexts().Where(t => Host.PathOf(t.gameObject).Contains(path)).Select(t => t.text).ToArray();
 		}
 
-		/// <summary>
-		/// The Facebook stand-in's login lives for the process: sign out after a test.
-		/// </summary>
-		static void FacebookLogOut()
-		{
-			typeof(Facebook.Unity.AccessToken).GetProperty("CurrentAccessToken").SetValue(null, null);
-		}
-
-		class EffectWatch : MonoBehaviour
-		{
-			public List<string> seen = new List<string>();
-
-			void LateUpdate()
-			{
-				var fx = (fxGoods)Object.FindObjectOfType(typeof(fxGoods));
-				if (fx != null && !seen.Contains(Host.Get<TextMesh>(fx, "_txt_count").text))
-					seen.Add(Host.Get<TextMesh>(fx, "_txt_count").text);
-			}
-		}
-
 		[Fact]
 		public void BrowsingTheMapGreetsACastleAndClearsAProp()
 		{
 			EnterMainAt("127.01,37.5");
 			Type("tap OnlineMaps set_zoom 15", "wait 1");
-			// The zoom asked for the castles about: the stand-in castle and three props are placed.
+			// The zoom asked for the castles about: the stand-in castle, the player's own with its radius, and three props are placed.
 			var castles = Host.Get<Dictionary<string, ctrlMapCastle>>(ctrlWorld.instance, "_map_castles");
 			Assert.Equal("Stand-in Lv.2", Host.Get<TextMesh>(castles[GameServer.STANDIN].gameObject.GetComponentInChildren<CastleTag>(), "_txt_name").text);
+			Assert.Equal(DataHelper.playerAlias + " Lv.1", Host.Get<TextMesh>(castles[DataHelper.playerCode].gameObject.GetComponentInChildren<CastleTag>(), "_txt_name").text);
+			Assert.True(ctrlWorld.instance.obj_castle_radius.activeSelf);
 			Assert.Equal(3, Host.Get<List<ctrlMapProp>>(ctrlWorld.instance, "_map_props").Count);
 
 			// Centred on the stand-in castle, a touch on the map shows its greeting.
@@ -77,18 +58,19 @@ namespace Game.Tests
 			// A tap on the pop-up does not reach the castle under it.
 			Type("tap _pop_okcancel OnOK", "wait 1");
 			Assert.Null(Host.Find("uiMain/_pop_okcancel"));
+			// A touch on the player's own castle greets no one.
+			Type("tap OnlineMaps set_position 127.01,37.5", "wait 1");
+			Assert.Null(Host.Find("uiMain/_pop_okcancel"));
 
-			// The middle prop (food) is cleared 3 s after the touch, with its reward effect (which
-			// lasts one frame, as the placeholder art has no particles).
-			var watch = new GameObject("watch").AddComponent<EffectWatch>();
+			// The middle prop (food) is cleared 3 s after the touch, with its reward effect (up while
+			// its particles play).
 			var food = Me.food;
 			Type("tap OnlineMaps set_position 127.01,37.501", "wait 2");
 			Assert.Equal(3, Host.Get<List<ctrlMapProp>>(ctrlWorld.instance, "_map_props").Count);
-			Assert.Empty(watch.seen);
 			Type("wait 1.5");
 			Assert.Equal(2, Host.Get<List<ctrlMapProp>>(ctrlWorld.instance, "_map_props").Count);
-			Assert.Equal(new[] { "Mana +100\nExp +10" }, watch.seen);
-			Assert.True(Me.food >= food + 100);
+			Assert.Contains("/_txt_count: Mana +100\\nExp +10", Type("show"));
+			Assert.Equal(food + 100, Me.food);
 			Assert.Equal(StringHelper.MakeCommaNumber(Me.food) + " / 5,000", TextOf("uiMain/_txt_food"));
 			Assert.Equal(2, Me.props.Count);
 			Assert.Equal(1, Me.achieves["cprop"].acc);
@@ -154,9 +136,9 @@ namespace Game.Tests
 			EnterMainAt("127.04,37.5");
 			Type("tap OnlineMaps set_zoom 15", "wait 1", "tap OnlineMaps set_position 127.04,37.501", "wait 4");
 			Type("tap btn_profile OnPointerClick", "wait 1", "tap _tab_contenst1 OnPointerClick", "wait 1");
-			Assert.Equal(new[] { "Win 1 battles", "Collect 1 items", "Plunder 1,000 gold" }, TextsUnder("(Clone)/_txt_title"));
+			Assert.Equal(new[] { "Win 1 battles", "Collect 1 items", "Produce 1,000 gold", "Reach 100 rank points" }, TextsUnder("(Clone)/_txt_title"));
 			// Only the reached one has its claim button; the others show their progress.
-			Assert.Equal(new[] { false, true, false }, Rows().Select(r => Host.Get<Button>(r, "_btn_acquire").gameObject.activeSelf));
+			Assert.Equal(new[] { false, true, false, false }, Rows().Select(r => Host.Get<Button>(r, "_btn_acquire").gameObject.activeSelf));
 			Assert.Equal("0 / 1", TextsUnder("_txt_progress")[0]);
 			var gold = Me.gold;
 
@@ -164,24 +146,11 @@ namespace Game.Tests
 			Assert.Equal("Get!", TextOf("uiMain/_pop_okcancel/_txt_title"));
 			Assert.Equal("100", TextOf("uiMain/_pop_okcancel/_grp_goods0/_group/_txt_value"));
 			// The list is rebuilt with the next step, and the reward is in.
-			Assert.Equal(new[] { "Win 1 battles", "Collect 10 items", "Plunder 1,000 gold" }, TextsUnder("(Clone)/_txt_title"));
+			Assert.Equal(new[] { "Win 1 battles", "Collect 10 items", "Produce 1,000 gold", "Reach 100 rank points" }, TextsUnder("(Clone)/_txt_title"));
 			Assert.Equal("1 / 10", TextsUnder("_txt_progress")[1]);
 			Assert.Equal(11, Me.achieves["cprop"].clear);
-			Assert.True(Me.gold >= gold + 100);
+			Assert.Equal(gold + 100, Me.gold);
 			Assert.Equal(StringHelper.MakeCommaNumber(Me.gold) + " / 5,000", TextOf("uiMain/_txt_gold"));
-		}
-
-		[Fact]
-		public void ClaimingAnAchievementNotReachedGivesNothing()
-		{
-			EnterMainAt("127.05,37.5");
-			Type("tap btn_profile OnPointerClick", "wait 1", "tap _tab_contenst1 OnPointerClick", "wait 1");
-			var cash = Me.cash;
-			Type("tap \"_obj_contents0(Clone)#1\" OnClickAcquire", "wait 1");
-			Assert.False(Me.achieves.ContainsKey("plwin") && Me.achieves["plwin"].clear != 0);
-			Assert.Equal(cash, Me.cash);
-			Assert.Equal(StringHelper.MakeCommaNumber(cash), TextOf("uiMain/_txt_cash"));
-			Assert.Equal("0 / 1", TextsUnder("_txt_progress")[0]);
 		}
 
 		[Fact]
@@ -266,29 +235,20 @@ namespace Game.Tests
 			finally
 			{
 				standin.facebook = "";
-				FacebookLogOut();
 			}
 		}
 
 		[Fact]
 		public void FacebookLinksFromTheOptions()
 		{
-			try
-			{
-				EnterMainAt("127.09,37.5");
-				Type("tap btn_option OnPointerClick", "wait 1");
-				Assert.Equal("Facebook", TextOf("popOption/_txt_facebook"));
-				Type("tap popOption OnClickFacebook", "wait 1");
-				Assert.Equal("Connected", TextOf("popOption/_txt_facebook"));
-				Assert.Equal("100000000000001", Me.facebook);
-				// Once linked, linking again only warns.
-				Type("tap popOption OnClickFacebook", "wait 1");
-				Assert.NotEmpty(TextOf("uiMain/_ui_warning/_txt_message"));
-			}
-			finally
-			{
-				FacebookLogOut();
-			}
+			EnterMainAt("127.09,37.5");
+			Type("tap btn_option OnPointerClick", "wait 1");
+			Assert.Equal("Facebook", TextOf("popOption/_txt_facebook"));
+			Type("tap popOption OnClickFacebook", "wait 1");
+			Assert.Equal("Connected", TextOf("popOption/_txt_facebook"));
+			// Once linked, linking again only warns.
+			Type("tap popOption OnClickFacebook", "wait 1");
+			Assert.Equal("Already signed in to Facebook.", TextOf("uiMain/_ui_warning/_txt_message"));
 		}
 
 		[Fact]

@@ -1,15 +1,13 @@
 // Stand-in for the native web view plugin (WebViewObject): a browser plain stand-in. Init keeps the
-// callbacks, LoadURL records the URL and calls the loaded callback; visibility, margins and
-// navigation calls are recorded (in _calls, plus the current state). No page is fetched; the page
-// it would show is logged.
+// loaded callback, LoadURL records the URL in its history and calls it back; back and forward walk
+// that history; visibility is kept, margins are ignored. No page is fetched; the page it would show
+// is logged.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 public class WebViewObject : MonoBehaviour
 {
-	Action<string> _on_message;
-	Action<string> _on_error;
 	Action<string> _on_loaded;
 
 	readonly List<string> _history = new List<string>();
@@ -17,15 +15,10 @@ public class WebViewObject : MonoBehaviour
 
 	public string url { get { return _history_index < 0 ? null : _history[_history_index]; } }
 	public bool visible { get; private set; }
-	public int[] margins { get; private set; }
-	public readonly List<string> calls = new List<string>();
 
 	public void Init(Action<string> onMessage, bool transparent, string userAgent, Action<string> onError, Action<string> onLoaded, bool option)
 	{
-		_on_message = onMessage;
-		_on_error = onError;
 		_on_loaded = onLoaded;
-		calls.Add("Init");
 	}
 
 	public void LoadURL(string url)
@@ -34,20 +27,16 @@ public class WebViewObject : MonoBehaviour
 		_history.RemoveRange(_history_index + 1, _history.Count - _history_index - 1);
 		_history.Add(url);
 		_history_index = _history.Count - 1;
-		calls.Add("LoadURL " + url);
 		Loaded();
 	}
 
 	public void SetMargins(int left, int top, int right, int bottom)
 	{
-		margins = new int[] { left, top, right, bottom };
-		calls.Add("SetMargins " + left + " " + top + " " + right + " " + bottom);
 	}
 
 	public void SetVisibility(bool v)
 	{
 		visible = v;
-		calls.Add("SetVisibility " + v);
 	}
 
 	public bool CanGoBack()
@@ -62,7 +51,6 @@ public class WebViewObject : MonoBehaviour
 
 	public void GoBack()
 	{
-		calls.Add("GoBack");
 		if (false == CanGoBack())
 			return;
 		--_history_index;
@@ -71,7 +59,6 @@ public class WebViewObject : MonoBehaviour
 
 	public void GoForward()
 	{
-		calls.Add("GoForward");
 		if (false == CanGoForward())
 			return;
 		++_history_index;
