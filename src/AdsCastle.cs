@@ -41,7 +41,8 @@ public class AdsCastle : MonoBehaviour
 
 	public void OnDisable()
 	{
-		OnlineMaps.instance.OnMapUpdated -= OnMapUpdated;
+		if (OnlineMaps.instance != null)
+			OnlineMaps.instance.OnMapUpdated -= OnMapUpdated;
 	}
 
 	protected void OnMapUpdated()

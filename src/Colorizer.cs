@@ -30,7 +30,7 @@ public class Colorizer : MonoBehaviour
 		Material material = null;
 		foreach (Renderer renderer in array)
 		{
-			if (UseInstanceWhenNotEditorMode)
+			if (UseInstanceWhenNotEditorMode && Application.isPlaying)
 			{
 				// Editing .material gives this renderer its own copy. Editing .sharedMaterial
 				// changes the asset for every user.

@@ -23,6 +23,8 @@ namespace UnityEngine
 		/// The platform the game is built for.
 		public static RuntimePlatform platform { get { return RuntimePlatform.Android; } }
 		public static string version { get { return "1.0"; } }
+		/// The game runs in the player, never in the editor's edit mode.
+		public static bool isPlaying { get { return true; } }
 		public static string identifier { get { return "com.example.game"; } }
 		public static string persistentDataPath { get { return _persistentDataPath; } internal set { _persistentDataPath = value; } }
 		public static NetworkReachability internetReachability { get { return NetworkReachability.ReachableViaLocalAreaNetwork; } }
