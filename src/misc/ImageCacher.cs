@@ -61,7 +61,9 @@ namespace misc
 				if( false == _map.ContainsKey(url) )
 					_map[url] = result._data;
 			}
-			receiver.SendMessage(method, result, SendMessageOptions.DontRequireReceiver);
+			data.Dispose();
+			if( null != receiver )
+				receiver.SendMessage(method, result, SendMessageOptions.DontRequireReceiver);
 		}
 	}
 }

@@ -259,7 +259,8 @@ namespace misc
 
 		private void OnDestroy()
 		{
-			_instance = null;
+			if( this == _instance )
+				_instance = null;
 		}
 
 		//////////////////////////////////////////////////////////////////////////
@@ -273,9 +274,7 @@ namespace misc
 				if( 0 == string.Compare(_instance._level_name, sceneName) )
 					return;
 
-				// This destroys only the component, not its GameObject, so the old prefab copy
-				// stays in the scene.
-				Destroy(_instance);
+				Destroy(_instance.gameObject);
 			}
 
 			// If the prefab fails to load, an existing _instance, now destroyed, is still used for
@@ -298,7 +297,7 @@ namespace misc
 				if( 0 == string.Compare(_instance._level_name, sceneName) )
 					return;
 
-				Destroy(_instance);
+				Destroy(_instance.gameObject);
 			}
 
 			var obj = AssetManager.Instantiate<GameObject>(PREFAB_PATH);

@@ -223,6 +223,17 @@ namespace Game.Tests
 			Assert.Equal(player, DataHelper.playerCode);
 			Assert.NotNull(Host.Find("uiLogin/_btn_tab_start"));
 			NoErrors();
+
+			// Away again while the loading screen still fades out over Main: the reload to Login
+			// replaces that loader, whole, and the new one is the loader in use until it goes.
+			Type("tap uiLogin OnClickTabToStart", "wait 1.5");
+			Assert.NotNull(uiMain.instance);
+			Host.Away(31);
+			Type("wait 0.1", "tap _pop_okcancel OnOK", "wait 0.3");
+			Assert.Same(Host.Find("UISceneLoader(Clone)").GetComponent<SceneLoader>(), SceneLoader.instance);
+			Type("wait 5");
+			Assert.NotNull(Host.Find("uiLogin/_btn_tab_start"));
+			Assert.Null(Host.Find("UISceneLoader(Clone)"));
 		}
 
 		[Fact]
