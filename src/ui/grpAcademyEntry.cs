@@ -108,15 +108,15 @@ namespace ui
         }
 
         /// <summary>
-        /// AdjustAcademy reads only the bean's queue, not _trainings, so it can run before the rows
-        /// are rebuilt.
+        /// AdjustAcademy runs after the rows are rebuilt, so a building that is not Normal ends
+        /// with no rows.
         /// </summary>
         public override void AdjustStates( BuildingModel model )
         {
             base.AdjustStates(model);
 
-            AdjustAcademy(model);
             AdjustQueue();
+            AdjustAcademy(model);
         }
 
         protected void AdjustAcademy(BuildingModel model)

@@ -145,6 +145,14 @@ namespace ui
             _img_portrait.sprite = param._data._sprite;
         }
 
+        protected void OnDestroy()
+        {
+            if (_findByIPRequest != null)
+            {
+                _findByIPRequest.OnComplete -= OnFindLocationComplete;
+            }
+        }
+
         protected void FixedUpdate()
         {
             if (_friend_bean == null || !gameObject.activeInHierarchy)

@@ -62,8 +62,8 @@ namespace ui
                 return;
 
             UnitBean unit_bean = MonoSingleton<TrainingQueue>.instance.findUnit(_base_unit.tid);
-            // Unlike the setter, this always writes a count and ignores interactable.
-            _txt_count.text = StringHelper.MakeCommaNumber(unit_bean == null ? 0 : unit_bean.ucount);
+            // As in the setter, only an interactable entry shows a count.
+            _txt_count.text = interactable ? StringHelper.MakeCommaNumber(unit_bean == null ? 0 : unit_bean.ucount) : string.Empty;
 
             // 兵员
             uiMain.instance.troop_load_txt.text = StringHelper.MakeCommaNumber(MonoSingleton<TrainingQueue>.instance.unit_occupied) + " / " + StringHelper.MakeCommaNumber(MonoSingleton<TrainingQueue>.instance.unit_capacity);

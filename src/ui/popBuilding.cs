@@ -151,11 +151,12 @@ namespace ui
 			BuildingModel next_model = getNextModel ();
 			if (next_model == null)
 			{
+				MoveOut ();
 				return;
 			}
 
 			// Refresh each section for the level the action leads to. A null next model means the
-			// action has no valid target level, so the popup keeps its previous contents.
+			// action has no valid target level, so the popup closes again.
 			AdjustTitle (next_model);
 			AdjustDescriptions (curr_model, next_model);
 			AdjustRequirements (next_model);

@@ -521,8 +521,9 @@ namespace ui
 
         public void OnConfirmChangeName()
         {
-            // An ordinal compare, so a change in case alone still counts as a rename.
-            if (DataHelper.playerAlias.CompareTo(this._input_name.text) != 0)
+            // An ordinal compare, so a change in case alone still counts as a rename. A blank name
+            // is not taken.
+            if (this._input_name.text.Trim().Length > 0 && DataHelper.playerAlias.CompareTo(this._input_name.text) != 0)
             {
                 DataHelper.playerAlias = this._input_name.text;
                 MonoSingleton<NetHelper>.instance.RequestAliasUpdate(DataHelper.playerAlias);

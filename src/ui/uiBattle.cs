@@ -413,9 +413,8 @@ namespace ui
                 var evt = (evtBTStart)ctrlWorld.instance.battle_events[0];
                 _grp_my_goods._gold.Init(evt.attacker.gold, evt.attacker.max_gold);
                 _grp_my_goods._food.Init(evt.attacker.food, evt.attacker.max_food);
-                // In a replay, the tactic cap is the attacker's tactic amount itself, so the bar
-                // starts full.
-                _grp_my_goods._tactic.Init(evt.attacker.tactic, evt.attacker.tactic);
+                // In a replay, the caps are the attacker's own, as recorded at the battle's start.
+                _grp_my_goods._tactic.Init(evt.attacker.tactic, evt.attacker.max_tactic);
             }
             else
             {

@@ -226,6 +226,7 @@ namespace ui
 				_last_pitch_position1 = Vector2.zero;
 				_last_pitch_position2 = Vector2.zero;
 				_last_gesture_crawl_position = Vector2.zero;
+				_last_gesture_distance = 0;
 				return;
 			}
 
@@ -243,6 +244,7 @@ namespace ui
 				_last_pitch_position1 = Vector2.zero;
 				_last_pitch_position2 = Vector2.zero;
 				_last_gesture_crawl_position = Vector2.zero;
+				_last_gesture_distance = 0;
 			}
 		}
 
@@ -306,10 +308,12 @@ namespace ui
 				float fTemp1 = 0f;
 				float fAngle1 = 0f;
 				// Acos gives an unsigned angle from the +x axis in the range 0 to π radians. A dot
-				// of exactly ±1 leaves the angle at 0.
+				// of 1 or more leaves the angle at 0, and one of -1 or less gives π.
 				fTemp1 = Vector2.Dot(Standard, Current);
 				if( fTemp1 < 1f && fTemp1 > -1f ) {
 					fAngle1 = Mathf.Acos(fTemp1);
+				} else if( fTemp1 <= -1f ) {
+					fAngle1 = Mathf.PI;
 				}
 				
 				float fTemp2 = 0f;
@@ -317,6 +321,8 @@ namespace ui
 				fTemp2 = Vector2.Dot(Standard, Last);
 				if( fTemp2 < 1f && fTemp2 > -1f ) {
 					fAngle2 = Mathf.Acos(fTemp2);
+				} else if( fTemp2 <= -1f ) {
+					fAngle2 = Mathf.PI;
 				}
 				
 				float fAngleTemp;

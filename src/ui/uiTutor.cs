@@ -51,8 +51,11 @@ namespace ui
 
 		public void OnEndPage()
 		{
+			uiTutorPage end_page = _cur_page;
 			if( OnTutorEndHandlers != null )
 				OnTutorEndHandlers( _cur_page_path );
+			// A handler that showed the next tutorial has already replaced the page and its handlers.
+			if( _cur_page != end_page ) return;
 			// Handlers are cleared after firing, so each subscription hears one tutorial end at
 			// most.
 			OnTutorEndHandlers = null;

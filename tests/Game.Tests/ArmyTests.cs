@@ -262,6 +262,19 @@ namespace Game.Tests
 			Assert.Equal(total - 20, ServerQueue().Single().count);
 		}
 
+		[Fact]
+		public void AnUpgradingAcademyRowShowsNoTrainingRows()
+		{
+			OpenTraining();
+			// The academy's next level needs castle level 2; the reply to the press brings it.
+			lock (Server) Castle(Me).btid = 102;
+			Type("tap " + UNIT + " OnPointerDown", "tap " + UNIT + " OnPointerUp", "tap _pop_training MoveOut", "wait 1");
+			Assert.Equal("1", TextOf("Academy Lv.1/_tr_train/_obj_train(Clone)/_txt_count"));
+			Type("tap \"Academy Lv.1\" OnClickUpgrade", "wait 1", "tap _pop_building OnClickUpgrade", "wait 1");
+			Assert.Equal("20s", TextOf("Academy Lv.1/_txt_progress"));
+			Assert.Null(Host.Find("Academy Lv.1/_tr_train/_obj_train(Clone)"));
+		}
+
 		//===================================================
 		static System.Collections.Generic.List<TrainingEntry> ServerQueue()
 		{
