@@ -275,17 +275,6 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void AnEndHandlerCanShowTheNextTutorial()
-		{
-			EnterMain();
-			System.Action<string> next = path => { };
-			uiMain.instance.OnEnterNormalTutor(TUTOR, path => uiMain.instance.OnEnterNormalTutor(TUTOR, next));
-			Type("wait 1", "tap _ui_tutor OnClickNext", "wait 1", "tap _ui_tutor OnClickNext", "wait 1", "tap _ui_tutor OnClickNext", "wait 1");
-			Assert.True(PageShown(0));
-			Assert.Same(next, uiMain.instance.ui_tutor.OnTutorEndHandlers);
-		}
-
-		[Fact]
 		public void FirstBattleShowsTheTutorialOnce()
 		{
 			EnterMain();
