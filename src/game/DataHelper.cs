@@ -1249,7 +1249,7 @@ namespace game
 			int cash = min / this.getGameValue("TIME_TO_CASH").num;
 			int rem  = (sec - (sec / 60 * 60));
 
-			if(min == 0 || rem > 0){
+			if(min == 0 || rem > 0 || min % this.getGameValue("TIME_TO_CASH").num > 0){
 				cash ++;
 			}
 

@@ -2,18 +2,19 @@ using UnityEngine;
 using misc;
 using System.Collections.Generic;
 using System;
+using System.Globalization;
 
 namespace game
 {
 	public class NetHelper : MonoSingleton<NetHelper>, WWWReceiver
 	{
-		public const string PROTOCOL = "http://";
+		public const string PROTOCOL = "https://";
 		public const string SVR_IP = "server.example";
 		public const string CDN_IP = "203.0.113.10:8080";
 		public const int HTTP_PORT = 28080;
 		
-		public static string _svr_addr = "http://203.0.113.10:8080/";
-		public static string _cdn_addr = "http://203.0.113.10:8080/";
+		public static string _svr_addr = "https://203.0.113.10:8080/";
+		public static string _cdn_addr = "https://203.0.113.10:8080/";
 
 		protected class RequestData
 		{
@@ -215,11 +216,21 @@ namespace game
 			if (header == null)
 			{
 				BroadcastDataEvent("OnNetReceiveFail");
+				_wait_time = 0;
+				_curr_request = null;
+				ProcessQueue();
+				if (_curr_request == null && WaitScreenHandlers != null)
+					WaitScreenHandlers(false);
 				return false;
 			}
 			if (header.success == 0)
 			{
 				BroadcastDataEvent("OnNetResultFail");
+				_wait_time = 0;
+				_curr_request = null;
+				ProcessQueue();
+				if (_curr_request == null && WaitScreenHandlers != null)
+					WaitScreenHandlers(false);
 				return false;
 			}
 			if (recv.GetType() != typeof(Models)
@@ -927,8 +938,8 @@ namespace game
 			data.form = new WWWForm();
 			data.form.AddField("ActionCode", "CastleSetPosition");
 			data.form.AddField("playerCode", DataHelper.playerCode);
-			data.form.AddField("x", x.ToString());
-			data.form.AddField("y", y.ToString());
+			data.form.AddField("x", x.ToString(CultureInfo.InvariantCulture));
+			data.form.AddField("y", y.ToString(CultureInfo.InvariantCulture));
 			
 			_req_queue.AddLast(data);
 			ProcessQueue();
@@ -943,8 +954,8 @@ namespace game
 			data.form = new WWWForm();
 			data.form.AddField("ActionCode", "SearchMapCastles");
 			data.form.AddField("playerCode", DataHelper.playerCode);
-			data.form.AddField("x", x.ToString());
-			data.form.AddField("y", y.ToString());
+			data.form.AddField("x", x.ToString(CultureInfo.InvariantCulture));
+			data.form.AddField("y", y.ToString(CultureInfo.InvariantCulture));
 			data.form.AddField("zoom", zoom);
 			
 			_req_queue.AddLast(data);
@@ -1113,8 +1124,8 @@ namespace game
 			data.form = new WWWForm();
 			data.form.AddField("ActionCode", "SearchMapAttackable");
 			data.form.AddField("playerCode", DataHelper.playerCode);
-			data.form.AddField("x", pos.x.ToString());
-			data.form.AddField("y", pos.y.ToString());
+			data.form.AddField("x", pos.x.ToString(CultureInfo.InvariantCulture));
+			data.form.AddField("y", pos.y.ToString(CultureInfo.InvariantCulture));
 			
 			_req_queue.AddLast(data);
 			ProcessQueue();
@@ -1131,8 +1142,8 @@ namespace game
 			data.form.AddField("ActionCode", "PlunderReady");
 			data.form.AddField("playerCode", DataHelper.playerCode);
 			data.form.AddField("targetpcode", targetpcode);
-			data.form.AddField("x", pos.x.ToString());
-			data.form.AddField("y", pos.y.ToString());
+			data.form.AddField("x", pos.x.ToString(CultureInfo.InvariantCulture));
+			data.form.AddField("y", pos.y.ToString(CultureInfo.InvariantCulture));
 			
 			_req_queue.AddLast(data);
 			ProcessQueue();
@@ -1306,8 +1317,8 @@ namespace game
 			data.form.AddField("ActionCode", "PlunderNPCReady");
 			data.form.AddField("playerCode", DataHelper.playerCode);
 			data.form.AddField("gid", gid);
-			data.form.AddField("x", pos.x.ToString());
-			data.form.AddField("y", pos.y.ToString());
+			data.form.AddField("x", pos.x.ToString(CultureInfo.InvariantCulture));
+			data.form.AddField("y", pos.y.ToString(CultureInfo.InvariantCulture));
 			
 			_req_queue.AddLast(data);
 			ProcessQueue();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 using misc;
 using ui;
@@ -362,16 +363,17 @@ namespace game
                             char c = s[i];
                             if (c == ',')
                             {
-                                // float.Parse follows the current culture. A text that does not
-                                // parse throws, and nothing here catches it.
-                                lng = float.Parse(s.Substring(start, i - start));
+                                // The numbers are read with a dot as the decimal point, whatever the
+                                // device's culture. A text that does not parse throws, and nothing
+                                // here catches it.
+                                lng = float.Parse(s.Substring(start, i - start), CultureInfo.InvariantCulture);
                                 
                                 i++;
                                 start = i;
                             }
                             else if (c == '"')
                             {
-                                lat = float.Parse(s.Substring(start, i - start));
+                                lat = float.Parse(s.Substring(start, i - start), CultureInfo.InvariantCulture);
                                 find = true;
                                 break;
                             }
@@ -1031,6 +1033,12 @@ namespace game
     
                 if (_battle_events.Count < 2)
                 {
+                    OnClearBattle();
+
+                    _world_state = WorldState.Normal;
+                    _state_time = 0;
+                    _is_replay = false;
+
                     return false;
                 }
     
@@ -1116,6 +1124,9 @@ namespace game
             var it = _map_castles.GetEnumerator();
             while (it.MoveNext())
             {
+                if (it.Current.Value == null)
+                    continue;
+
                 ctrlMapCastle ctrl = it.Current.Value;
                 PrefabCacher.instance.ReleaseInstance(DataHelper.instance.getCastlePrefabPath(ctrl.map_castle.tid), ctrl.gameObject);
                 GameObject.Destroy(ctrl);
@@ -1807,8 +1818,10 @@ namespace game
                 var offset = -(hit_pos + hit_dir * damage_model.offsetx + Vector3.Cross(hit_dir, Vector3.up) * damage_model.offsety);
                 var hit_rot = Quaternion.Inverse(Quaternion.LookRotation(hit_dir));
                 // The box is built with width sizey and height sizex, and its origin is taken as
-                // its centre by the tests below.
+                // its centre by the tests below. Overlaps takes a Rect's position as its corner, so
+                // hit_box is the same box placed by its corner.
                 Rect hit_rt = new Rect(Vector2.zero, new Vector2(damage_model.sizey, damage_model.sizex));
+                Rect hit_box = new Rect(-damage_model.sizey * 0.5f, -damage_model.sizex * 0.5f, damage_model.sizey, damage_model.sizex);
 
                 var it = _update_entries.Values.GetEnumerator();
                 while ( it.MoveNext() )
@@ -1850,10 +1863,10 @@ namespace game
                         case RangeType.Box:
                             switch ( ctrl.battle_type )
                             {
-                                // Castles are treated as 52×52 squares and towers as 26×26. Units
-                                // are circles of their own radius.
-                                case BattleType.Castle: if (new Rect(new Vector2(ctrl_pos.x, ctrl_pos.z), new Vector2(52, 52)).Overlaps(hit_rt) == false) continue; break;
-                                case BattleType.Tower: if (new Rect(new Vector2(ctrl_pos.x, ctrl_pos.z), new Vector2(26, 26)).Overlaps(hit_rt) == false) continue; break;
+                                // Castles are treated as 52×52 squares and towers as 26×26 round
+                                // their positions. Units are circles of their own radius.
+                                case BattleType.Castle: if (new Rect(ctrl_pos.x - 26, ctrl_pos.z - 26, 52, 52).Overlaps(hit_box) == false) continue; break;
+                                case BattleType.Tower: if (new Rect(ctrl_pos.x - 13, ctrl_pos.z - 13, 26, 26).Overlaps(hit_box) == false) continue; break;
                                 case BattleType.Unit: if (CircleVsRectCollision(new Vector2(ctrl_pos.x, ctrl_pos.z), ctrl.radius, hit_rt) == false) continue; break;
                                 default: continue;
                             }

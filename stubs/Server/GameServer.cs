@@ -584,13 +584,13 @@ public partial class GameServer
 		}
 	}
 
-	// As the client prices it: a gem for each TIME_TO_CASH minutes, one more for a part minute.
+	// As the client prices it: a gem for each TIME_TO_CASH minutes, one more for a part of them.
 	int RemainToCash(double seconds)
 	{
 		int sec = (int)seconds;
 		int min = sec / 60;
 		int cash = min / Value("TIME_TO_CASH");
-		if (min == 0 || sec % 60 > 0) cash++;
+		if (min == 0 || sec % 60 > 0 || min % Value("TIME_TO_CASH") > 0) cash++;
 		return cash;
 	}
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using game;
 using ui;
@@ -57,9 +58,20 @@ namespace Game.Tests
 			Assert.True(Shown("uiMain/_grp_set_castle"));
 			Assert.Equal("LV.1(0.0%)", TextOf("_grp_set_castle/_txt_exp"));
 
-			Type("tap _grp_set_castle OnClickCheck");
+			Type("tap OnlineMaps set_position 127.52,37.5", "tap _grp_set_castle OnClickCheck");
 			Assert.Equal("Build your castle here?", TextOf("_pop_okcancel/_txt_message"));
-			Type("tap _pop_okcancel OnOK", "wait 1");
+			// On a phone whose culture writes a decimal comma, the place still goes out with a dot.
+			var culture = CultureInfo.CurrentCulture;
+			try
+			{
+				CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+				Type("tap _pop_okcancel OnOK", "wait 1");
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
+			Assert.Equal(127.52, Me.x, 3);
 
 			Assert.False(Shown("uiMain/_grp_set_castle"));
 			Vector2 centre = OnlineMaps.instance.position;

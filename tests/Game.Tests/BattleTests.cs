@@ -301,6 +301,10 @@ namespace Game.Tests
 			// Allies without Player: the area hits the attacker's own side only.
 			hit(IncludeType.Enemies | IncludeType.Allies, RangeType.Circle, 1000, 6.3f, null, BUILDINGS);
 			Assert.Equal((700, 300, 900), (hp(castle), hp(tower), hp(own)));
+			// A box's place is its centre, as the castle's is: one 30 beside the castle still reaches its square.
+			at = castle.local_position + new Vector3(-30, 0, 0);
+			hit(AREA, RangeType.Box, 20, 20, null, BUILDINGS);
+			Assert.Equal((600, 300), (hp(castle), hp(tower)));
 			NoErrors();
 		}
 
