@@ -43,6 +43,10 @@ namespace game
       {
          set
          {
+            if( _renderer == null )
+            {
+               _renderer = gameObject.GetComponent<SpriteRenderer>();
+            }
             switch( value )
             {
                case 0: _renderer.color = Color.white; break;

@@ -210,7 +210,8 @@ namespace game
 						int base_tid = MonoSingleton<DataHelper>.instance.getRealUnitTID(r.tid);
 						UnitLevelModel m = MonoSingleton<DataHelper>.instance.getUnitLevelModel (base_tid);
 
-						e._building_bean.bstatetime = m.needtime;
+						if (ts == null)
+							e._building_bean.bstatetime = m.needtime;
 
 						TrainingEntry t = new TrainingEntry();
 						t.tid = r.tid;
@@ -490,7 +491,8 @@ namespace game
 					return;
 				}
 
-				q._building_bean.bstatetime = m.needtime;
+				if (t == null)
+					q._building_bean.bstatetime = m.needtime;
 
 				t = new TrainingEntry ();
 				t.tid = base_tid;

@@ -420,6 +420,8 @@ namespace game {
                         dir.Normalize();
                         ctrlWorld.instance.AdjustDamage(_curr_bullets[i]._damage_model, _atk_power, this, null, _team, _target_type, pos, dir);
                     }
+                    // Burns again after one attack interval; at atk speed 0.5, every 2 s.
+                    _state_time = 1.0f / _atk_speed;
                     break;
             }
         }

@@ -320,17 +320,18 @@ namespace Game.Tests
 			Type("tap uiBattle OnClickStartAttack", "tap _obj_units(Clone) OnPointerDown", "wait 2", "tap _obj_units(Clone) OnPointerUp");
 
 			// The balista's bolts fly at the squads; the cannon's flame shows while it burns the area
-			// in front of it, and the warriors fall.
+			// in front of it, once an attack interval (2 s), so the warriors bring both towers down.
 			bool bolt = false, flame = false;
 			for (int i = 0; i < 80 && ctrlWorld.instance.world_state != ctrlWorld.WorldState.EndBattle; i++)
 			{
 				Type("wait 0.5");
 				bolt |= Host.Get<List<ctrlEntityBase>>(ctrlWorld.instance, "_update_effects").Any(e => e is ctrlBullet);
-				flame |= cannon.GetChild(0).gameObject.activeSelf;
+				flame |= cannon.childCount > 0 && cannon.GetChild(0).gameObject.activeSelf;
 			}
 			Assert.True(bolt);
 			Assert.True(flame);
-			Assert.DoesNotContain(Units(), u => u.team == (int)EntityTeam.ETV_ATK && !u.is_dead);
+			Assert.Equal(0, ctrlWorld.instance.enemy_info.remain_tower_cnt);
+			Assert.Contains(Units(), u => u.team == (int)EntityTeam.ETV_ATK && !u.is_dead);
 			NoErrors();
 		}
 
