@@ -216,21 +216,13 @@ namespace game
 			if (header == null)
 			{
 				BroadcastDataEvent("OnNetReceiveFail");
-				_wait_time = 0;
-				_curr_request = null;
-				ProcessQueue();
-				if (_curr_request == null && WaitScreenHandlers != null)
-					WaitScreenHandlers(false);
+				NextRequest();
 				return false;
 			}
 			if (header.success == 0)
 			{
 				BroadcastDataEvent("OnNetResultFail");
-				_wait_time = 0;
-				_curr_request = null;
-				ProcessQueue();
-				if (_curr_request == null && WaitScreenHandlers != null)
-					WaitScreenHandlers(false);
+				NextRequest();
 				return false;
 			}
 			if (recv.GetType() != typeof(Models)
@@ -254,6 +246,15 @@ namespace game
 					WaitScreenHandlers(false);
 			}
 			return true;
+		}
+		// A failed reply ends its request as a success does, so the queue moves on.
+		protected void NextRequest()
+		{
+			_wait_time = 0;
+			_curr_request = null;
+			ProcessQueue();
+			if (_curr_request == null && WaitScreenHandlers != null)
+				WaitScreenHandlers(false);
 		}
 		public void ReceiveXml(object recv)
 		{
